@@ -17,6 +17,8 @@ using TizenSdb.SdbClient;
 /// </summary>
 public sealed class CliServices : IAsyncDisposable
 {
+    public const int ExitOk = Output.Ok, ExitFailure = Output.Failed, ExitUsage = Output.Usage;
+
     public CliOptions Options { get; }
 
     public Output Out { get; }

@@ -140,7 +140,7 @@ public static class CertCommand
                 tizenProfiles = tized,
             },
             lines,
-            view: Views.Certificates(samsung, tvDuid, ip, CliPaths.CertificateStore, s.Out.Unicode));
+            rich: Views.Certificates(samsung, tvDuid, ip, CliPaths.CertificateStore, s.Out.Unicode));
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using Apps2Samsung.Cli.Output;
 using Apps2Samsung.Models;
 using Apps2Samsung.Sdb;
 using Apps2Samsung.Services;

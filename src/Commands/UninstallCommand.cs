@@ -1,4 +1,3 @@
-using Apps2Samsung.Cli.Output;
 using Apps2Samsung.Sdb;
 
 namespace Apps2Samsung.Cli.Commands;

@@ -1,0 +1,26 @@
+namespace Apps2Samsung.Catalog;
+
+/// <summary>third-party-apps.json: the providers whose releases make the catalog.</summary>
+public sealed class ProviderManifest
+{
+    public List<Provider> Providers { get; set; } = new();
+}
+
+/// <summary>One source of apps: a GitHub releases API URL and how to read it.</summary>
+public sealed class Provider
+{
+    public string Id { get; set; } = string.Empty;
+    public string Url { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+    public string Category { get; set; } = "other";
+    public string? CertLevel { get; set; }
+    public int Take { get; set; } = 1;
+    public bool ExpandAssets { get; set; }
+    public bool IsUserSource { get; set; }
+    public ProviderBuildInfo? BuildInfo { get; set; }
+}
+
+public sealed class ProviderBuildInfo
+{
+    public string? Description { get; set; }
+}

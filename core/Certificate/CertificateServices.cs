@@ -1,0 +1,67 @@
+namespace Apps2Samsung.Certificate;
+
+/// <summary>A certificate whose validity starts later than now (the PC's clock is behind).</summary>
+public sealed class CertificateNotYetValidException : Exception
+{
+    public CertificateNotYetValidException(CertificateNotYetValidResult result)
+        : base($"The new certificate is valid only from {result.ValidFromLocal:yyyy-MM-dd HH:mm}; check this machine's clock, or try again then.")
+    {
+        Result = result;
+    }
+
+    public CertificateNotYetValidResult Result { get; }
+}
+
+public sealed record CertificateNotYetValidResult(DateTime ValidFromLocal);
+
+/// <summary>Samsung's sign-in and certificate addresses.</summary>
+public sealed record CertificateEndpoints(string SignIn, string Author, string Distributor)
+{
+    /// <summary>Samsung's own servers, or all three under APPS2SAMSUNG_CERT_SERVER when it is set.</summary>
+    public static CertificateEndpoints Default => ForBase(Environment.GetEnvironmentVariable("APPS2SAMSUNG_CERT_SERVER"));
+
+    public static CertificateEndpoints ForBase(string? baseUrl) => string.IsNullOrWhiteSpace(baseUrl)
+        ? new("https://account.samsung.com/accounts/TDC/signInGate", "https://dev.tizen.samsung.com/apis/v2/authors", "https://dev.tizen.samsung.com/apis/v2/distributors")
+        : new(baseUrl.TrimEnd('/') + "/signin", baseUrl.TrimEnd('/') + "/apis/v2/authors", baseUrl.TrimEnd('/') + "/apis/v2/distributors");
+}
+
+/// <summary>The Samsung account sign-in in the browser.</summary>
+public sealed class BrowserSamsungLogin
+{
+    private readonly bool _openBrowser;
+    private readonly TimeSpan _timeout;
+    private readonly Action<string> _progress;
+
+    public BrowserSamsungLogin(bool openBrowser, TimeSpan timeout, Action<string> progress)
+    {
+        _openBrowser = openBrowser;
+        _timeout = timeout;
+        _progress = progress;
+    }
+}
+
+/// <summary>Asks Samsung's certificate server for the author and distributor certificates.</summary>
+public sealed class TizenCertificateService
+{
+    private readonly HttpClient _http;
+    private readonly CertificateEndpoints _endpoints;
+
+    public TizenCertificateService(HttpClient http, CertificateEndpoints endpoints)
+    {
+        _http = http;
+        _endpoints = endpoints;
+    }
+}
+
+/// <summary>Finds or makes the Samsung profile that covers a TV.</summary>
+public sealed class CertificateProvisioningService
+{
+    private readonly TizenCertificateService _certificates;
+    private readonly BrowserSamsungLogin _login;
+
+    public CertificateProvisioningService(TizenCertificateService certificates, BrowserSamsungLogin login)
+    {
+        _certificates = certificates;
+        _login = login;
+    }
+}

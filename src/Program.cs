@@ -51,6 +51,8 @@ public static class Program
         }
 
         await using var s = new CliServices(options);
+        // Every SDB connection leaves from this machine's address on the TV's network.
+        s.Sdb.LocalIp = LocalIp.Of(s);
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ct);
         ConsoleCancelEventHandler onCancel = (_, e) =>
         {

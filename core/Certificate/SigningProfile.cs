@@ -1,14 +1,62 @@
+using System.Security.Cryptography.X509Certificates;
+
 namespace Apps2Samsung.Certificate;
+
+/// <summary>A certificate with its private key, and its chain from it up (the leaf first).</summary>
+public sealed record SigningIdentity(X509Certificate2 Certificate, IReadOnlyList<X509Certificate2> Chain);
 
 /// <summary>One folder of the certificate store: author.p12, distributor.p12 and password.txt.</summary>
 public sealed class SigningProfile
 {
+    public const string AuthorFile = "author.p12", DistributorFile = "distributor.p12", PasswordFile = "password.txt";
+
     public SigningProfile(string profileDir)
     {
         ProfileDir = profileDir;
     }
 
     public string ProfileDir { get; }
+
+    public string ProfileName => Path.GetFileName(ProfileDir);
+
+    public bool Exists => File.Exists(Path.Combine(ProfileDir, AuthorFile)) && File.Exists(Path.Combine(ProfileDir, DistributorFile));
+
+    public string Password => File.ReadAllText(Path.Combine(ProfileDir, PasswordFile)).Trim();
+
+    public SigningIdentity LoadAuthor() => Load(AuthorFile);
+
+    public SigningIdentity LoadDistributor() => Load(DistributorFile);
+
+    /// <summary>Writes the two identities as the profile's p12 files under one password.</summary>
+    public void Save(SigningIdentity author, SigningIdentity distributor, string password)
+    {
+        Directory.CreateDirectory(ProfileDir);
+        File.WriteAllBytes(Path.Combine(ProfileDir, AuthorFile), Export(author, password));
+        File.WriteAllBytes(Path.Combine(ProfileDir, DistributorFile), Export(distributor, password));
+        File.WriteAllText(Path.Combine(ProfileDir, PasswordFile), password);
+    }
+
+    private SigningIdentity Load(string file)
+    {
+        var all = X509CertificateLoader.LoadPkcs12CollectionFromFile(Path.Combine(ProfileDir, file), Password,
+            X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
+        var leaf = all.FirstOrDefault(c => c.HasPrivateKey)
+            ?? throw new InvalidOperationException($"{file} of {ProfileName} holds no private key.");
+        // The chain is walked by issuer, so the order inside the file does not matter.
+        var chain = new List<X509Certificate2> { leaf };
+        while (all.FirstOrDefault(c => c.SubjectName.RawData.AsSpan().SequenceEqual(chain[^1].IssuerName.RawData)
+                   && !chain.Contains(c)) is { } issuer)
+            chain.Add(issuer);
+        return new SigningIdentity(leaf, chain);
+    }
+
+    private static byte[] Export(SigningIdentity identity, string password)
+    {
+        var collection = new X509Certificate2Collection();
+        foreach (var certificate in identity.Chain) collection.Add(certificate);
+        if (!identity.Chain.Contains(identity.Certificate)) collection.Insert(0, identity.Certificate);
+        return collection.Export(X509ContentType.Pkcs12, password)!;
+    }
 }
 
 /// <summary>The levels of a Tizen (SDK) distributor certificate.</summary>

@@ -11,6 +11,19 @@ public sealed class InProcessSdbEngine : IAsyncDisposable
     /// <summary>Called once when a TV drops the connection at CNXN: another sdb server holds it.</summary>
     public static Action? ClearCompetingSdbServer { get; set; }
 
+    /// <summary>The address every connection leaves from (the TV's sdbd talks only to its Host PC IP).</summary>
+    public string? LocalIp { get; set; }
+
+    /// <summary>Runs a shell command on the TV and returns what it printed.</summary>
+    public Task<SdbCommandResult> ShellAsync(string ip, string command, CancellationToken ct = default) => throw new NotImplementedException(Issue);
+
+    /// <summary>Copies a file to the TV over sync:.</summary>
+    public Task PushAsync(string ip, string localPath, string remotePath, CancellationToken ct = default) => throw new NotImplementedException(Issue);
+
+    /// <summary>The capability: service's key:value lines.</summary>
+    public Task<IReadOnlyDictionary<string, string>> CapabilityAsync(string ip, CancellationToken ct = default) => throw new NotImplementedException(Issue);
+
+    /// <summary>The `0 vd_applist` text.</summary>
     public Task<string> AppsAsync(string ip) => throw new NotImplementedException(Issue);
 
     public Task<SdbCommandResult> LaunchAsync(string ip, string appId) => throw new NotImplementedException(Issue);

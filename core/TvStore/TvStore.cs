@@ -51,6 +51,12 @@ public sealed class TvStoreClient : IAsyncDisposable
     public static Task<TvStoreClient> AttachAsync(InProcessSdbEngine sdb, string ip, IProgress<string> progress, string renamesJson, CancellationToken ct)
         => throw new NotImplementedException(Issue);
 
+    /// <summary>True when TV-Store answers on the TV's port 8077.</summary>
+    public static Task<bool> IsRunningAsync(string ip, CancellationToken ct) => throw new NotImplementedException(Issue);
+
+    /// <summary>Sends a package to TV-Store's upload page, where it waits for Install on the TV.</summary>
+    public static Task UploadAsync(string ip, string packagePath, CancellationToken ct) => throw new NotImplementedException(Issue);
+
     public Task ArmAsync(SigningCertificatePemSet pems, CancellationToken ct) => throw new NotImplementedException(Issue);
 
     public Task<TvStoreStatus> StatusAsync(CancellationToken ct) => throw new NotImplementedException(Issue);

@@ -1,0 +1,127 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Apps2Samsung.Certificate;
+using Apps2Samsung.Cli.Core;
+using Apps2Samsung.Packaging;
+using Apps2Samsung.Stubs.Tv;
+
+namespace Apps2Samsung.Tests;
+
+public class SignTests
+{
+    private const string Config = """<widget xmlns:tizen="http://tizen.org/ns/widgets"><tizen:application id="Pkg0123456.App" package="Pkg0123456"/>PRIV</widget>""";
+
+    private static string Package(string name, params (string Path, string Text)[] files)
+    {
+        var path = Path.Combine(Cli.DataDir(), name);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (var (file, text) in files)
+            using (var writer = new StreamWriter(zip.CreateEntry(file).Open())) writer.Write(text);
+        return path;
+    }
+
+    private static string Widget(string privilege = "", params (string, string)[] more)
+        => Package("app.wgt", [("config.xml", Config.Replace("PRIV", privilege)), ("index.html", "<p>hi</p>"), ("my js/app main.js", "go()"), .. more]);
+
+    /// <summary>A profile whose author and distributor certificates a small CA issued.</summary>
+    private static SigningProfile Profile()
+    {
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        SigningIdentity Issue(string name)
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=" + name, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var leaf = request.Create(ca, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddMonths(6), [1, 2, 3]).CopyWithPrivateKey(key);
+            return new SigningIdentity(leaf, [leaf, X509CertificateLoader.LoadCertificate(ca.RawData)]);
+        }
+        var profile = new SigningProfile(Path.Combine(Cli.DataDir(), "Samsung - Public"));
+        profile.Save(Issue("author"), Issue("distributor"), "secret");
+        return profile;
+    }
+
+    private static string Entry(string package, string name)
+    {
+        using var zip = ZipFile.OpenRead(package);
+        using var reader = new StreamReader(zip.GetEntry(name)!.Open());
+        return reader.ReadToEnd();
+    }
+
+    [Fact]
+    public async Task SignedCopyPassesTheTvCheckAndTamperingFails()
+    {
+        var input = Widget();
+        var before = File.ReadAllBytes(input);
+        var lines = new List<string>();
+        var signed = await PackageSigner.SignCopyAsync(null!, input, input + ".signed.wgt", Profile(), lines.Add, default);
+        Assert.Equal(("Pkg0123456.App", "Pkg0123456"), (signed.AppId, signed.PackageId));
+        Assert.Equal(before, File.ReadAllBytes(input));
+        Assert.Contains(lines, l => l.StartsWith("signSigning|Samsung - Public"));
+        Assert.Null(TvStub.VerifyPackage(signed.Path));
+
+        var tampered = Path.Combine(Path.GetDirectoryName(input)!, "tampered.wgt");
+        File.Copy(signed.Path, tampered);
+        using (var zip = ZipFile.Open(tampered, ZipArchiveMode.Update))
+        {
+            zip.GetEntry("index.html")!.Delete();
+            using var writer = new StreamWriter(zip.CreateEntry("index.html").Open());
+            writer.Write("<p>changed</p>");
+        }
+        Assert.Matches(@"index\.html does not match.*failed\[118, -35\]$", TvStub.VerifyPackage(tampered));
+    }
+
+    [Fact]
+    public async Task ReferencesCoverTheRightFilesWithTheirDigests()
+    {
+        // Old signatures in the input: re-signing replaces them, and a stale signature2.xml goes.
+        var input = Widget("", ("author-signature.xml", "old"), ("signature2.xml", "old"));
+        var signed = await PackageSigner.SignCopyAsync(null!, input, input + ".s.wgt", Profile(), _ => { }, default);
+        using (var zip = ZipFile.OpenRead(signed.Path))
+            Assert.Equal(["author-signature.xml", "config.xml", "index.html", "my js/app main.js", "signature1.xml"],
+                zip.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal));
+        var author = Entry(signed.Path, "author-signature.xml");
+        var distributor = Entry(signed.Path, "signature1.xml");
+        static string Ref(string uri, byte[] data)
+            => $"<Reference URI=\"{uri}\">\n<DigestMethod Algorithm=\"http://www.w3.org/2001/04/xmlenc#sha256\"></DigestMethod>\n<DigestValue>{Convert.ToBase64String(SHA256.HashData(data))}</DigestValue>";
+        foreach (var xml in new[] { author, distributor })
+        {
+            Assert.Contains(Ref("my%20js/app%20main.js", "go()"u8.ToArray()), xml);
+            Assert.Contains("<Reference URI=\"#prop\">", xml);
+            Assert.DoesNotContain("URI=\"signature", xml);
+        }
+        Assert.DoesNotContain("URI=\"author-signature.xml\"", author);
+        Assert.Contains(Ref("author-signature.xml", System.Text.Encoding.UTF8.GetBytes(author)), distributor);
+        Assert.Contains("#role-author", author);
+        Assert.Contains("#role-distributor", distributor);
+    }
+
+    [Fact]
+    public void PartnerPrivilegesAreFoundInBothManifests()
+    {
+        Assert.True(WgtPrivileges.RequiresPartner(Widget("""<tizen:privilege name="http://developer.samsung.com/privilege/drmplay"/>""")));
+        Assert.False(WgtPrivileges.RequiresPartner(Widget("""<tizen:privilege name="http://tizen.org/privilege/internet"/>""")));
+        var tpk = Package("app.tpk", ("tizen-manifest.xml", """<manifest xmlns="http://tizen.org/ns/packages" package="org.example.tv"><ui-application appid="org.example.tv.ui"/><privileges><privilege>http://developer.samsung.com/privilege/sso.partner</privilege></privileges></manifest>"""));
+        Assert.True(WgtPrivileges.RequiresPartner(tpk));
+        Assert.Equal(new PackageIds("org.example.tv", "org.example.tv.ui"), WidgetSigner.ReadIds(tpk));
+        Assert.Throws<PackageSignException>(() => WgtPrivileges.RequiresPartner(Package("bad.wgt", ("index.html", "x"))));
+    }
+
+    [Fact]
+    public async Task SignUsageErrors()
+    {
+        var input = Widget();
+        var dir = Cli.DataDir();
+        File.WriteAllText(Path.Combine(dir, "app.zip"), "zip");
+        foreach (var args in new[]
+        {
+            new[] { "sign", Path.Combine(dir, "missing.wgt"), "-o", "out.wgt", "--duids", "A1" },
+            new[] { "sign", Path.Combine(dir, "app.zip"), "-o", "out.wgt", "--duids", "A1" },
+            new[] { "sign", input, "-o", Path.GetDirectoryName(input) + "/./app.wgt", "--duids", "A1" },
+            new[] { "sign", input, "-o", "out.wgt" },
+        })
+            Assert.Equal(2, (await Cli.RunAsync([.. args, "--data-dir", dir])).Code);
+    }
+}

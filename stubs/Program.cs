@@ -27,6 +27,13 @@ public static class Program
                     await RunUntilStopped(stop.Token);
                 }
                 return 0;
+            case "github":
+                await using (var github = await GitHub.GitHubStub.StartAsync(options))
+                {
+                    Console.WriteLine($"GitHub stand-in on {github.BaseUrl}, serving {github.Root}; Ctrl+C stops it.");
+                    await RunUntilStopped(stop.Token);
+                }
+                return 0;
             default:
                 Console.Error.WriteLine("usage: stubs tv|github|samsung|tizen-sdk [options]");
                 return 2;

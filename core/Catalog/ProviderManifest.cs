@@ -1,3 +1,6 @@
+using System.Text.Json.Serialization;
+using Apps2Samsung.Models;
+
 namespace Apps2Samsung.Catalog;
 
 /// <summary>third-party-apps.json: the providers whose releases make the catalog.</summary>
@@ -18,6 +21,15 @@ public sealed class Provider
     public bool ExpandAssets { get; set; }
     public bool IsUserSource { get; set; }
     public ProviderBuildInfo? BuildInfo { get; set; }
+
+    /// <summary>Releases already known when the source was resolved (a direct file link); they are
+    /// not asked of the releases API.</summary>
+    [JsonIgnore]
+    public List<GitHubRelease>? KnownReleases { get; set; }
+
+    /// <summary>A user source that could not be read: it lists nothing and counts as failed.</summary>
+    [JsonIgnore]
+    public bool Failed { get; set; }
 }
 
 public sealed class ProviderBuildInfo

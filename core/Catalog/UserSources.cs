@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Apps2Samsung.Models;
 
 namespace Apps2Samsung.Catalog;
 
@@ -113,8 +114,88 @@ public static partial class UserSources
             : url;
     }
 
-    /// <summary>The manifest's providers followed by one provider for each user source.</summary>
-    public static Task<IEnumerable<Provider>> ResolveAsync(HttpClient http, IReadOnlyList<Provider> providers,
+    /// <summary>
+    /// The manifest's providers followed by the user's sources as providers: a repository or a
+    /// release is read from its releases API; a direct .wgt/.tpk link is one release holding that
+    /// file, dated by its Last-Modified; a .json feed gives every provider in it. A source that cannot
+    /// be read becomes a failed provider, so it is counted and the rest still lists.
+    /// </summary>
+    public static async Task<IEnumerable<Provider>> ResolveAsync(HttpClient http, IReadOnlyList<Provider> providers,
         IReadOnlyList<UserSource> sources, CancellationToken ct)
-        => throw new NotImplementedException("The app catalog: `catalog`, and the catalog side of `installed`");
+    {
+        var own = await Task.WhenAll(sources.Select(source => ResolveAsync(http, source, ct)));
+        return providers.Concat(own.SelectMany(p => p));
+    }
+
+    private static async Task<IEnumerable<Provider>> ResolveAsync(HttpClient http, UserSource source, CancellationToken ct)
+    {
+        var url = source.Url.Trim();
+        var provider = new Provider
+        {
+            Id = url,
+            Url = ApiUrl(url) ?? url,
+            DisplayName = DisplayName(source),
+            Category = source.Category,
+            CertLevel = source.Partner ? "partner" : null,
+            IsUserSource = true,
+        };
+        try
+        {
+            switch (Classify(url))
+            {
+                case UserSourceKind.GitHubRepo:
+                case UserSourceKind.GitHubRelease:
+                    return [provider];
+                case UserSourceKind.PackageFile:
+                    provider.KnownReleases = [await ReadFileAsync(http, url, provider.DisplayName, ct)];
+                    return [provider];
+                case UserSourceKind.Feed:
+                    return await ReadFeedAsync(http, url, ct);
+            }
+        }
+        catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            // Reported below as a source that could not be read.
+        }
+        provider.KnownReleases = [];
+        provider.Failed = true;
+        return [provider];
+    }
+
+    /// <summary>One release holding the linked file, dated by its Last-Modified (HEAD, else GET).</summary>
+    private static async Task<GitHubRelease> ReadFileAsync(HttpClient http, string url, string name, CancellationToken ct)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Head, url);
+        using var head = await http.SendAsync(request, ct);
+        using var get = head.IsSuccessStatusCode ? null : await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+        var answer = (get ?? head).EnsureSuccessStatusCode();
+        return new GitHubRelease
+        {
+            Name = name,
+            PublishedAt = answer.Content.Headers.LastModified?.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            SourceUrl = url,
+            Assets =
+            [
+                new ReleaseAsset
+                {
+                    FileName = Uri.UnescapeDataString(new Uri(url).Segments[^1]),
+                    DownloadUrl = url,
+                    Size = answer.Content.Headers.ContentLength ?? 0,
+                },
+            ],
+        };
+    }
+
+    /// <summary>A feed is a manifest object or a bare array of providers.</summary>
+    private static async Task<IEnumerable<Provider>> ReadFeedAsync(HttpClient http, string url, CancellationToken ct)
+    {
+        var json = await http.GetStringAsync(url, ct);
+        using var document = JsonDocument.Parse(json);
+        var providers = document.RootElement.ValueKind == JsonValueKind.Array
+            ? document.RootElement.Deserialize<List<Provider>>(JsonSerializerOptionsProvider.Default)
+            : document.RootElement.Deserialize<ProviderManifest>(JsonSerializerOptionsProvider.Default)?.Providers;
+        var list = (providers ?? []).Where(p => p is not null).ToList();
+        foreach (var p in list) p.IsUserSource = true;
+        return list;
+    }
 }

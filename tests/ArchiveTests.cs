@@ -7,7 +7,7 @@ namespace Apps2Samsung.Tests;
 
 public class ArchiveTests
 {
-    /// <summary>Writes a profile into the data folder's store: an author with an e-mail, a distributor naming the DUIDs.</summary>
+    /// <summary>A profile in the data folder's store: an author with an e-mail, a distributor naming the DUIDs.</summary>
     static void Profile(string dataDir, string name, int daysLeft = 300, params string[] duids)
     {
         X509Certificate2 Make(string subject, Action<SubjectAlternativeNameBuilder> names)

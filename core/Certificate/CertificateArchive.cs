@@ -62,7 +62,7 @@ public static class CertificateArchive
             .Select(dir => new SigningProfile(dir))
             .Where(p => p.Exists && (level is null || p.ProfileName == SamsungName(level.Value)))
             .OrderBy(p => p.ProfileName, StringComparer.Ordinal)
-            .Select(p => (Profile: p, Info: Read(p.ProfileName, () => p.LoadAuthor().Certificate, () => p.LoadDistributor().Certificate)))
+            .Select(p => (Profile: p, Info: ReadStored(p)))
             .Where(p => p.Info.State == CertificateArchiveProfileState.Valid)
             .ToList();
         if (profiles.Count == 0)
@@ -92,7 +92,7 @@ public static class CertificateArchive
         var replaces = bundle
             .Where(p => Files.Any(f => File.Exists(Path.Combine(store, p.Key, f))) && !SameFiles(Path.Combine(store, p.Key), p.Value))
             .Select(p => new SigningProfile(Path.Combine(store, p.Key)))
-            .Select(p => Read(p.ProfileName, () => p.LoadAuthor().Certificate, () => p.LoadDistributor().Certificate))
+            .Select(p => ReadStored(p))
             .ToList();
         return new CertificateArchivePreview
         {
@@ -160,8 +160,7 @@ public static class CertificateArchive
         bool Usable(CertificatePrivilegeLevel level)
         {
             var p = new SigningProfile(Path.Combine(store, SamsungName(level)));
-            return p.Exists && Read(p.ProfileName, () => p.LoadAuthor().Certificate, () => p.LoadDistributor().Certificate).State
-                == CertificateArchiveProfileState.Valid;
+            return p.Exists && ReadStored(p).State == CertificateArchiveProfileState.Valid;
         }
         return Usable(CertificatePrivilegeLevel.Partner) && !Usable(CertificatePrivilegeLevel.Public) ? "Partner" : current;
     }
@@ -202,9 +201,16 @@ public static class CertificateArchive
     private static bool IsProfileName(string name)
         => name.Trim().Length > 0 && name is not ("." or "..") && name.IndexOfAny(['\\', ':', .. Path.GetInvalidFileNameChars()]) < 0;
 
+    /// <summary>
+    /// Files are moved byte for byte (export and import copy them as they are), so a profile that
+    /// came from the same bundle or machine is the same bytes, and anything else is other content.
+    /// </summary>
     private static bool SameFiles(string dir, Dictionary<string, byte[]> files)
         => Files.All(f => File.Exists(Path.Combine(dir, f)) == files.ContainsKey(f)
             && (!files.TryGetValue(f, out var bytes) || File.ReadAllBytes(Path.Combine(dir, f)).AsSpan().SequenceEqual(bytes)));
+
+    private static CertificateArchiveProfile ReadStored(SigningProfile p)
+        => Read(p.ProfileName, () => p.LoadAuthor().Certificate, () => p.LoadDistributor().Certificate);
 
     private static CertificateArchiveProfile ReadFiles(string name, Dictionary<string, byte[]> files)
     {

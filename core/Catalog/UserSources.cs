@@ -25,8 +25,8 @@ public enum UserSourceKind
 /// <summary>Reads, writes, checks and resolves the user's own sources.</summary>
 public static partial class UserSources
 {
-    /// <summary>Where a GitHub repository's releases are read; a setting may point it elsewhere.</summary>
-    public static string GitHubApi { get; set; } = "https://api.github.com";
+    /// <summary>Where a GitHub repository's releases are read.</summary>
+    public const string GitHubApi = "https://api.github.com";
 
     [GeneratedRegex(@"^(?:(?:https?://)?(?:www\.)?github\.com/)?(?<owner>[A-Za-z0-9_.-]+)/(?<repo>[A-Za-z0-9_.-]+?)(?:\.git)?/?$", RegexOptions.IgnoreCase)]
     private static partial Regex RepoLink();

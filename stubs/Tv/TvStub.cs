@@ -61,6 +61,7 @@ public sealed partial class TvStub : IAsyncDisposable
         var tv = new TvStub(options);
         await tv.StartSdbAsync();
         await tv.StartRestAsync();
+        await tv.StartRelayAsync();
         return tv;
     }
 

@@ -225,7 +225,9 @@ public static class TizenDeveloperInfo
         {
             var text = await http.GetStringAsync($"http://{device.IpAddress}:{NetworkService.RestPort}/api/v2/", ct);
             using var json = JsonDocument.Parse(text);
-            if (!json.RootElement.TryGetProperty("device", out var tv) || tv.ValueKind != JsonValueKind.Object) return false;
+            if (json.RootElement.ValueKind != JsonValueKind.Object
+                || !json.RootElement.TryGetProperty("device", out var tv) || tv.ValueKind != JsonValueKind.Object)
+                return false;
             string? Read(string name) => tv.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
             device.DeviceName = Read("name") ?? string.Empty;
             device.ModelName = Read("modelName") ?? string.Empty;

@@ -1,27 +1,11 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using Apps2Samsung.Certificate;
 
 namespace Apps2Samsung.Tests;
 
 public class ArchiveTests
 {
-    /// <summary>A profile in the data folder's store: an author with an e-mail, a distributor naming the DUIDs.</summary>
-    static void Profile(string dataDir, string name, int daysLeft = 300, params string[] duids)
-    {
-        X509Certificate2 Make(string subject, Action<SubjectAlternativeNameBuilder> names)
-        {
-            var request = new CertificateRequest(subject, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            var san = new SubjectAlternativeNameBuilder();
-            names(san);
-            request.CertificateExtensions.Add(san.Build());
-            return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-400), DateTimeOffset.UtcNow.AddDays(daysLeft));
-        }
-        var author = Make("CN=Me", n => n.AddEmailAddress("me@example.com"));
-        var distributor = Make("CN=Distributor", n => { foreach (var d in duids) n.AddUri(new Uri("URN:tizen:deviceid=" + d)); });
-        new SigningProfile(Path.Combine(dataDir, "Certificate", name)).Save(new(author, [author]), new(distributor, [distributor]), "secret");
-    }
+    static void Profile(string dataDir, string name, int daysLeft = 300, params string[] duids) => Cli.Profile(dataDir, name, daysLeft, duids);
 
     static string Store(string dataDir, string name) => Path.Combine(dataDir, "Certificate", name, "author.p12");
 

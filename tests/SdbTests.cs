@@ -53,6 +53,7 @@ public class SdbTests
             using (var noise = zip.CreateEntry("noise.bin", CompressionLevel.NoCompression).Open())
                 noise.Write(RandomNumberGenerator.GetBytes(150_000));
         }
+        Apps2Samsung.Packaging.WidgetSigner.Sign(wgt, Cli.Profile(_dir));
         await using (var sdb = new InProcessSdbEngine { LocalIp = "127.0.0.2" })
         {
             await sdb.PushAsync(Ip, wgt, Tmp + "Demo.wgt");

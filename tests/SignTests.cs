@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using Apps2Samsung.Certificate;
 using Apps2Samsung.Cli.Core;
 using Apps2Samsung.Packaging;
 using Apps2Samsung.Stubs.Tv;
@@ -24,25 +22,6 @@ public class SignTests
     private static string Widget(string privilege = "", params (string, string)[] more)
         => Package("app.wgt", [("config.xml", Config.Replace("PRIV", privilege)), ("index.html", "<p>hi</p>"), ("my js/app main.js", "go()"), .. more]);
 
-    /// <summary>A profile whose author and distributor certificates a small CA issued.</summary>
-    private static SigningProfile Profile()
-    {
-        using var caKey = RSA.Create(2048);
-        var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
-        SigningIdentity Issue(string name)
-        {
-            using var key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=" + name, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            var leaf = request.Create(ca, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddMonths(6), [1, 2, 3]).CopyWithPrivateKey(key);
-            return new SigningIdentity(leaf, [leaf, X509CertificateLoader.LoadCertificate(ca.RawData)]);
-        }
-        var profile = new SigningProfile(Path.Combine(Cli.DataDir(), "Samsung - Public"));
-        profile.Save(Issue("author"), Issue("distributor"), "secret");
-        return profile;
-    }
-
     private static string Entry(string package, string name)
     {
         using var zip = ZipFile.OpenRead(package);
@@ -56,7 +35,7 @@ public class SignTests
         var input = Widget();
         var before = File.ReadAllBytes(input);
         var lines = new List<string>();
-        var signed = await PackageSigner.SignCopyAsync(null!, input, input + ".signed.wgt", Profile(), lines.Add, default);
+        var signed = await PackageSigner.SignCopyAsync(null!, input, input + ".signed.wgt", Cli.Profile(Cli.DataDir()), lines.Add, default);
         Assert.Equal(("Pkg0123456.App", "Pkg0123456"), (signed.AppId, signed.PackageId));
         Assert.Equal(before, File.ReadAllBytes(input));
         Assert.Contains(lines, l => l.StartsWith("signSigning|Samsung - Public"));
@@ -78,7 +57,7 @@ public class SignTests
     {
         // Old signatures in the input: re-signing replaces them, and a stale signature2.xml goes.
         var input = Widget("", ("author-signature.xml", "old"), ("signature2.xml", "old"));
-        var signed = await PackageSigner.SignCopyAsync(null!, input, input + ".s.wgt", Profile(), _ => { }, default);
+        var signed = await PackageSigner.SignCopyAsync(null!, input, input + ".s.wgt", Cli.Profile(Cli.DataDir()), _ => { }, default);
         using (var zip = ZipFile.OpenRead(signed.Path))
             Assert.Equal(["author-signature.xml", "config.xml", "index.html", "my js/app main.js", "signature1.xml"],
                 zip.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal));

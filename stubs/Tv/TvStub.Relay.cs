@@ -12,10 +12,11 @@ public sealed partial class TvStub
 {
     private const int TvStoreRelayPort = 26201;
 
-    /// <summary>The relay on 26201, when it is on at start.</summary>
+    /// <summary>The relay on 26201, when it is on at start and the TV's Host PC IP is 127.0.0.1 (the
+    /// only setting it serves).</summary>
     private Task StartRelayAsync()
     {
-        if (!Relay) return Task.CompletedTask;
+        if (!Relay || DeveloperIp != "127.0.0.1") return Task.CompletedTask;
         var listener = new TcpListener(IPAddress.Parse(Ip), TvStoreRelayPort);
         listener.Start();
         var stop = new CancellationTokenSource();

@@ -33,8 +33,8 @@ public sealed partial class TvStub
 
     /// <summary>
     /// Last check before a package is accepted (signatures, author, refused ids). Leave
-    /// <paramref name="failure"/> null to accept; otherwise it is what the TV prints inside
-    /// failed[...], e.g. "118, -12".
+    /// <paramref name="failure"/> null to accept; otherwise it is the TV's words after the app id,
+    /// ending in failed[...], e.g. "install failed[118, -12]".
     /// </summary>
     partial void CheckPackage(string packagePath, string packageId, ref string? failure);
 
@@ -130,14 +130,14 @@ public sealed partial class TvStub
         var file = StagingFile(path);
         string? failure = null;
         var app = file is not null && File.Exists(file) ? ReadPackage(file) : null;
-        if (file is null || !File.Exists(file)) failure = "118, -2";
-        else if (app is null) failure = "118, -6";
-        else if (app.PackageId != packageId) failure = "118, -5";
+        if (file is null || !File.Exists(file)) failure = "install failed[118, -2]";
+        else if (app is null) failure = "install failed[118, -6]";
+        else if (app.PackageId != packageId) failure = "install failed[118, -5]";
         else CheckPackage(file, packageId, ref failure);
         if (failure is not null || app is null)
         {
-            Note($"sdbd: install of {packageId} failed[{failure}]");
-            output.Add($"app_id[{packageId}] install failed[{failure}]\n");
+            Note($"sdbd: {packageId}: {failure}");
+            output.Add($"app_id[{packageId}] {failure}\n");
             return output;
         }
         output.AddRange(new[] { 25, 50, 75, 100 }.Select(pct => $"app_id[{packageId}] installing[{pct}]\n"));

@@ -67,6 +67,19 @@ public sealed partial class TvStub : IAsyncDisposable
 
     public static async Task<TvStub> StartAsync(params string[] args) => await StartAsync(Options.Parse(args));
 
+    /// <summary>After `0 was_execute`: TV-Store and the debug agent start serving when they are launched.</summary>
+    partial void OnLaunched(string appId)
+    {
+        StartTvStore(appId);
+        StartAgent(appId);
+    }
+
+    /// <summary>TV-Store's HTTP port 8077, when the app launched is TV-Store.</summary>
+    partial void StartTvStore(string appId);
+
+    /// <summary>The debug agent's HTTP port 8078, when the app launched is the agent.</summary>
+    partial void StartAgent(string appId);
+
     public void Note(string line)
     {
         lock (_gate) Log.Add(line);

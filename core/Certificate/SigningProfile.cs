@@ -1,9 +1,37 @@
+using System.Formats.Asn1;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Apps2Samsung.Certificate;
 
 /// <summary>A certificate with its private key, and its chain from it up (the leaf first).</summary>
-public sealed record SigningIdentity(X509Certificate2 Certificate, IReadOnlyList<X509Certificate2> Chain);
+public sealed record SigningIdentity(X509Certificate2 Certificate, IReadOnlyList<X509Certificate2> Chain)
+{
+    /// <summary>The certificate with a private key in a p12's certificates, and its issuers among them.</summary>
+    public static SigningIdentity From(X509Certificate2Collection all, string file)
+    {
+        var leaf = all.FirstOrDefault(c => c.HasPrivateKey)
+            ?? throw new InvalidOperationException($"{file} holds no private key.");
+        // The chain is walked by issuer, so the order inside the file does not matter.
+        var chain = new List<X509Certificate2> { leaf };
+        while (all.FirstOrDefault(c => c.SubjectName.RawData.AsSpan().SequenceEqual(chain[^1].IssuerName.RawData)
+                   && !chain.Contains(c)) is { } issuer)
+            chain.Add(issuer);
+        return new SigningIdentity(leaf, chain);
+    }
+}
+
+/// <summary>
+/// A readable profile as far as choosing it goes: the span in which both certificates are valid
+/// (local time) and the DUIDs its distributor certificate names.
+/// </summary>
+public sealed record SigningProfileSummary(DateTime NotBefore, DateTime NotAfter, IReadOnlyList<string> Duids)
+{
+    public bool Usable => NotBefore <= DateTime.Now && DateTime.Now <= NotAfter;
+
+    /// <summary>Usable, and names the DUID (compared without regard to case).</summary>
+    public bool Covers(string duid) => Usable && Duids.Contains(duid, StringComparer.OrdinalIgnoreCase);
+}
 
 /// <summary>One folder of the certificate store: author.p12, distributor.p12 and password.txt.</summary>
 public sealed class SigningProfile
@@ -36,19 +64,51 @@ public sealed class SigningProfile
         File.WriteAllText(Path.Combine(ProfileDir, PasswordFile), password);
     }
 
-    private SigningIdentity Load(string file)
+    /// <summary>Its validity and DUIDs; null when the profile is missing or cannot be opened.</summary>
+    public SigningProfileSummary? TryRead()
     {
-        var all = X509CertificateLoader.LoadPkcs12CollectionFromFile(Path.Combine(ProfileDir, file), Password,
-            X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
-        var leaf = all.FirstOrDefault(c => c.HasPrivateKey)
-            ?? throw new InvalidOperationException($"{file} of {ProfileName} holds no private key.");
-        // The chain is walked by issuer, so the order inside the file does not matter.
-        var chain = new List<X509Certificate2> { leaf };
-        while (all.FirstOrDefault(c => c.SubjectName.RawData.AsSpan().SequenceEqual(chain[^1].IssuerName.RawData)
-                   && !chain.Contains(c)) is { } issuer)
-            chain.Add(issuer);
-        return new SigningIdentity(leaf, chain);
+        if (!Exists) return null;
+        try
+        {
+            var (author, distributor) = (LoadAuthor().Certificate, LoadDistributor().Certificate);
+            return new SigningProfileSummary(
+                author.NotBefore > distributor.NotBefore ? author.NotBefore : distributor.NotBefore,
+                author.NotAfter < distributor.NotAfter ? author.NotAfter : distributor.NotAfter,
+                DuidsOf(distributor));
+        }
+        catch (Exception ex) when (ex is CryptographicException or IOException or InvalidOperationException or AsnContentException)
+        {
+            return null;
+        }
     }
+
+    /// <summary>How a distributor certificate names a TV: a subject-alternative-name URI with the TV's DUID.</summary>
+    public const string DuidUriPrefix = "URN:tizen:deviceid=";
+
+    /// <summary>The DUIDs of the certificate's subject-alternative-name URIs <c>URN:tizen:deviceid=DUID</c>.</summary>
+    public static IReadOnlyList<string> DuidsOf(X509Certificate2 certificate)
+    {
+        if (certificate.Extensions["2.5.29.17"] is not { } san) return [];
+        // GeneralNames: a SEQUENCE of choices; a URI is the context-specific tag 6 over IA5String.
+        var uriTag = new Asn1Tag(TagClass.ContextSpecific, 6);
+        var names = new AsnReader(san.RawData, AsnEncodingRules.DER).ReadSequence();
+        var duids = new List<string>();
+        while (names.HasData)
+        {
+            if (names.PeekTag() != uriTag)
+            {
+                names.ReadEncodedValue();
+                continue;
+            }
+            var uri = names.ReadCharacterString(UniversalTagNumber.IA5String, uriTag);
+            if (uri.StartsWith(DuidUriPrefix, StringComparison.OrdinalIgnoreCase)) duids.Add(uri[DuidUriPrefix.Length..]);
+        }
+        return duids;
+    }
+
+    private SigningIdentity Load(string file)
+        => SigningIdentity.From(X509CertificateLoader.LoadPkcs12CollectionFromFile(Path.Combine(ProfileDir, file), Password,
+            X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet), $"{file} of {ProfileName}");
 
     private static byte[] Export(SigningIdentity identity, string password)
     {

@@ -1,5 +1,6 @@
 using Apps2Samsung.Certificate;
 using Apps2Samsung.Interfaces;
+using Apps2Samsung.Sdb;
 
 namespace Apps2Samsung.Cli.Commands;
 
@@ -9,8 +10,6 @@ namespace Apps2Samsung.Cli.Commands;
 /// </summary>
 public static class Certificates
 {
-    private const string Issue = "Signing certificates: `cert` listing and `cert --prepare`, Samsung and Tizen";
-
     /// <summary>--partner, else the desktop app's preference.</summary>
     public static string Preference(CliServices s) => s.Options.Partner ? "Partner" : s.Desktop.CertificatePreference;
 
@@ -40,18 +39,58 @@ public static class Certificates
            where level != TizenCertificateLevel.Platform || chain == TizenSignerChain.New
            select new TizenProfile(level, chain);
 
+    /// <summary>The Tizen profile of the level (and the chain the options pick), reused while usable, remade with --force-login.</summary>
     public static Task<(SigningProfile, TizenProfile)> EnsureTizenAsync(CliServices s, TizenCertificateLevel level)
-        => throw new NotImplementedException(Issue);
+    {
+        var tizen = new TizenProfile(level, Chain(s, level));
+        var profile = TizenSdkCertificates.Ensure(CliPaths.CertificateStore, tizen, s.Config.ForceSamsungLogin);
+        return Task.FromResult((profile, tizen));
+    }
 
-    public static Task<(SigningProfile, string?, EnsuredProfile)> EnsureAsync(CliServices s, string? ip, CertificatePrivilegeLevel level, CancellationToken ct)
-        => throw new NotImplementedException(Issue);
+    /// <summary>Reads the TV's DUID over SDB, then finds or makes the Samsung profile that covers it.</summary>
+    public static async Task<(SigningProfile, string?, EnsuredProfile)> EnsureAsync(CliServices s, string? ip, CertificatePrivilegeLevel level, CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(ip))
+            throw new InvalidOperationException("A Samsung certificate is made for a TV: name it with --tv <ip> or --duids <DUID>.");
+        s.Out.Progress($"Reading the DUID of {ip}…");
+        var duid = await TizenDuidReader.ReadAsync(s.Sdb, ip, attempts: 3, s.Out.Progress);
+        return await EnsureForDuidAsync(s, duid, level, ct);
+    }
 
-    public static Task<(SigningProfile, string?, EnsuredProfile)> EnsureForDuidAsync(CliServices s, string duid, CertificatePrivilegeLevel level, CancellationToken ct)
-        => throw new NotImplementedException(Issue);
+    /// <summary>
+    /// The usable profile of the level that covers the DUID, else (or with --force-login) a Samsung
+    /// sign-in and a new one covering it, the DUIDs it covered before and the manual DUIDs.
+    /// </summary>
+    public static async Task<(SigningProfile, string?, EnsuredProfile)> EnsureForDuidAsync(CliServices s, string duid, CertificatePrivilegeLevel level, CancellationToken ct)
+    {
+        var manual = s.Config.ManualDuids.Split([',', ';', ' ', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var (profile, created) = await s.Provisioning.EnsureAsync(CliPaths.CertificateStore, level, duid, manual, s.Config.ForceSamsungLogin, ct);
+        return (profile, duid, new EnsuredProfile(profile.ProfileName, created));
+    }
 
-    public static ProfileState Describe(CertificatePrivilegeLevel level) => throw new NotImplementedException(Issue);
+    public static ProfileState Describe(CertificatePrivilegeLevel level)
+        => State(level.ToString(), Path.Combine(CliPaths.CertificateStore, CertificateProvisioningService.ProfileName(level)));
 
-    public static ProfileState DescribeTizen(TizenCertificateLevel level, TizenSignerChain chain) => throw new NotImplementedException(Issue);
+    public static ProfileState DescribeTizen(TizenCertificateLevel level, TizenSignerChain chain)
+    {
+        var name = new TizenProfile(level, chain).ProfileName;
+        return State(name, Path.Combine(CliPaths.CertificateStore, name));
+    }
+
+    private static ProfileState State(string label, string dir)
+    {
+        var profile = new SigningProfile(dir);
+        var read = profile.TryRead();
+        return new ProfileState
+        {
+            Level = label,
+            Exists = profile.Exists,
+            Usable = read?.Usable == true,
+            ValidFrom = read?.NotBefore.ToString("yyyy-MM-dd"),
+            ValidUntil = read?.NotAfter.ToString("yyyy-MM-dd"),
+            Duids = read?.Duids ?? [],
+        };
+    }
 
     /// <summary>One profile of the store as `cert` lists it.</summary>
     public sealed class ProfileState

@@ -27,6 +27,16 @@ public static class Program
                     await RunUntilStopped(stop.Token);
                 }
                 return 0;
+            case "samsung":
+                await using (var samsung = await Samsung.SamsungStub.StartAsync(options))
+                {
+                    Console.WriteLine($"Samsung stand-in on {samsung.BaseUrl} (sign-in {samsung.BaseUrl}/signin); Ctrl+C stops it.");
+                    await RunUntilStopped(stop.Token);
+                }
+                return 0;
+            case "tizen-sdk" when options.Get("0") is { } sdk:
+                Console.WriteLine($"Tizen Studio's certificate folder (stand-in) written to {TizenSdk.TizenSdkStub.Write(sdk)}; set APPS2SAMSUNG_TIZEN_SDK={Path.GetFullPath(sdk)}.");
+                return 0;
             default:
                 Console.Error.WriteLine("usage: stubs tv|github|samsung|tizen-sdk [options]");
                 return 2;

@@ -40,7 +40,16 @@ public sealed class BrowserSamsungLogin
     {
         using var listener = new HttpListener();
         listener.Prefixes.Add(CallbackUrl + "/");
-        listener.Start();
+        try
+        {
+            listener.Start();
+        }
+        catch (HttpListenerException ex)
+        {
+            // Samsung sends the browser back to this one port, so there is no other to take.
+            throw new InvalidOperationException($"The Samsung sign-in needs port 4794 on this machine, which is not free ({ex.Message}); " +
+                "close the program holding it (another sign-in in progress?) and try again.", ex);
+        }
         var address = $"{signInAddress}?clientId={ClientId}&tokenType=TOKEN&redirect_uri={Uri.EscapeDataString(CallbackUrl)}";
         // The address is printed either way: a browser that does not come up leaves the user a way on.
         _progress(_openBrowser && TryOpen(address)

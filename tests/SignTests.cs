@@ -34,15 +34,17 @@ public class SignTests
     {
         var input = Widget();
         var before = File.ReadAllBytes(input);
-        var lines = new List<string>();
-        var signed = await PackageSigner.SignCopyAsync(null!, input, input + ".signed.wgt", Cli.Profile(Cli.DataDir()), lines.Add, default);
-        Assert.Equal(("Pkg0123456.App", "Pkg0123456"), (signed.AppId, signed.PackageId));
+        var dir = Cli.DataDir();
+        Cli.Profile(dir, "Samsung - Public", 300, "A1");
+        var output = Path.Combine(dir, "signed.wgt");
+        var r = await Cli.RunAsync("sign", input, "-o", output, "--duids", "A1", "--data-dir", dir);
+        Assert.Equal(0, r.Code);
+        Assert.Contains("Signed app.wgt for A1 (Public)", r.Out);
         Assert.Equal(before, File.ReadAllBytes(input));
-        Assert.Contains(lines, l => l.StartsWith("signSigning|Samsung - Public"));
-        Assert.Null(TvStub.VerifyPackage(signed.Path));
+        Assert.Null(TvStub.VerifyPackage(output));
 
         var tampered = Path.Combine(Path.GetDirectoryName(input)!, "tampered.wgt");
-        File.Copy(signed.Path, tampered);
+        File.Copy(output, tampered);
         using (var zip = ZipFile.Open(tampered, ZipArchiveMode.Update))
         {
             zip.GetEntry("index.html")!.Delete();

@@ -41,15 +41,16 @@ public static class TvStorePackage
     /// <exception cref="TvStoreUnreachableException">the TV did not list its apps.</exception>
     internal static async Task<(TvStoreInstallState State, string? AppId)> FindAsync(InProcessSdbEngine sdb, string ip, string? renamesJson)
     {
+        // The reason goes inside the caller's sentence, so without its own full stop.
         string text;
         try { text = await sdb.AppsAsync(ip); }
-        catch (InvalidOperationException e) { throw new TvStoreUnreachableException(e.Message, e); }
+        catch (InvalidOperationException e) { throw new TvStoreUnreachableException(e.Message.TrimEnd('.'), e); }
         IReadOnlyList<InstalledApp> apps;
         try { apps = TizenInstalledApps.ParseOrThrow(text); }
         catch (InvalidOperationException e)
         {
             // The TV's own words say why; the caller already says that it did not list its apps.
-            throw new TvStoreUnreachableException(text.Trim() is { Length: > 0 } words ? words : "it sent nothing", e);
+            throw new TvStoreUnreachableException(text.Trim() is { Length: > 0 } words ? words.TrimEnd('.') : "it sent nothing", e);
         }
 
         var storeIds = PackageIdRenameStore.Read(renamesJson)

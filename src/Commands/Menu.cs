@@ -36,15 +36,24 @@ public sealed class Menu
             await ShowTvAsync(ip);
             var choice = await ChooseAsync($"What now on {ip}?",
                 ["Install an app", "Apps on this TV", "Certificates", "TV-Store", "Install leftovers", "Another TV", "Quit"]);
-            switch (choice)
+            try
             {
-                case "Install an app": await InstallAsync(ip); break;
-                case "Apps on this TV": await AppsAsync(ip); break;
-                case "Certificates": await RunAsync(["cert", "--tv", ip]); break;
-                case "TV-Store": await RunAsync(["tvstore", "--tv", ip]); break;
-                case "Install leftovers": await LeftoversAsync(ip); break;
-                case "Another TV": ip = null; break;
-                default: return Output.Ok;
+                switch (choice)
+                {
+                    case "Install an app": await InstallAsync(ip); break;
+                    case "Apps on this TV": await AppsAsync(ip); break;
+                    case "Certificates": await RunAsync(["cert", "--tv", ip]); break;
+                    case "TV-Store": await RunAsync(["tvstore", "--tv", ip]); break;
+                    case "Install leftovers": await LeftoversAsync(ip); break;
+                    case "Another TV": ip = null; break;
+                    default: return Output.Ok;
+                }
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // What the menu reads itself (the catalog, the TV's apps) failed: say so and stay.
+                _s.Out.Fail(ex.Message);
+                await PauseAsync();
             }
         }
     }
@@ -119,14 +128,7 @@ public sealed class Menu
     /// <summary>The TV's apps; each with Update when the catalog has one, Launch and Uninstall.</summary>
     private async Task AppsAsync(string ip)
     {
-        List<InstalledCommand.Row> rows;
-        try { rows = await InstalledCommand.ReadAsync(_s, ip, _ct); }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            _s.Out.Fail($"{ip} did not list its apps: {ex.Message}");
-            await PauseAsync();
-            return;
-        }
+        var rows = await InstalledCommand.ReadAsync(_s, ip, _ct);
         _s.Out.Idle();
         _s.Out.Show(Views.InstalledApps(rows, ip, _s.Out.Width, _s.Out.Unicode));
         var label = await ChooseAsync("Which app?", [.. rows.Select(Label), Back]);

@@ -1,4 +1,3 @@
-using System.Formats.Asn1;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -249,32 +248,11 @@ public static class CertificateArchive
             AuthorSubject = author.Subject,
             NotBeforeUtc = from,
             NotAfterUtc = until,
-            Duids = Duids(distributor),
+            Duids = SigningProfile.DuidsOf(distributor),
             State = now < from ? CertificateArchiveProfileState.NotYetValid
                 : now > until ? CertificateArchiveProfileState.Expired
                 : CertificateArchiveProfileState.Valid,
         };
-    }
-
-    /// <summary>The DUIDs a distributor certificate names: its subject-alternative-name URIs URN:tizen:deviceid=….</summary>
-    private static IReadOnlyList<string> Duids(X509Certificate2 distributor)
-    {
-        const string prefix = "URN:tizen:deviceid=";
-        var duids = new List<string>();
-        if (distributor.Extensions["2.5.29.17"] is not { } san) return duids;
-        var names = new AsnReader(san.RawData, AsnEncodingRules.DER).ReadSequence();
-        var uri = new Asn1Tag(TagClass.ContextSpecific, 6);
-        while (names.HasData)
-        {
-            if (names.PeekTag() != uri)
-            {
-                names.ReadEncodedValue();
-                continue;
-            }
-            var value = names.ReadCharacterString(UniversalTagNumber.IA5String, uri);
-            if (value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) duids.Add(value[prefix.Length..]);
-        }
-        return duids;
     }
 
     private static string StateText(CertificateArchiveProfileState state, Func<string, string> getString)

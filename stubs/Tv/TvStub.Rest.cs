@@ -49,7 +49,7 @@ public sealed partial class TvStub
             ["device"] = new Dictionary<string, string>
             {
                 ["OS"] = "Tizen",
-                ["developerIP"] = DeveloperIp,
+                ["developerIP"] = MisreportedDeveloperIp ?? DeveloperIp,
                 ["developerMode"] = DeveloperMode,
                 ["id"] = id,
                 ["ip"] = Ip,

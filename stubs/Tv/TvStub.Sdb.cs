@@ -141,6 +141,7 @@ public sealed partial class TvStub
             return output;
         }
         output.AddRange(new[] { 25, 50, 75, 100 }.Select(pct => $"app_id[{packageId}] installing[{pct}]\n"));
+        app = Installed(file!, app);
         lock (_gate)
         {
             // An update replaces the app of the same package.

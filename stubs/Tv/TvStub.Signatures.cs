@@ -21,7 +21,7 @@ public sealed partial class TvStub
     private static readonly XNamespace Dsig = "http://www.w3.org/2000/09/xmldsig#";
 
     partial void CheckPackage(string packagePath, string packageId, ref string? failure)
-        => failure ??= VerifyPackage(packagePath);
+        => failure ??= VerifyPackage(packagePath) ?? CheckInstallRules(packagePath, packageId);
 
     /// <summary>Null when both signatures check out, else the TV's failure text.</summary>
     public static string? VerifyPackage(string path)

@@ -26,6 +26,7 @@ public sealed partial class TvStub : IAsyncDisposable
         DeveloperMode = options.Get("developer-mode", "1");
         DeveloperIp = options.Get("developer-ip", "127.0.0.2");
         Relay = options.Get("relay", "on") == "on";
+        MisreportedDeveloperIp = options.Get("misreport-developer-ip");
         RefusedIds = options.TryGetValue("refuse-id", out var refused) ? refused.ToHashSet() : new();
         Staging = Directory.CreateTempSubdirectory("tv-staging-").FullName;
         Apps.Add(new TvApp("org.tizen.browser", "Internet", "6.0.1", "org.tizen", Removable: false, Store: true));
@@ -43,6 +44,9 @@ public sealed partial class TvStub : IAsyncDisposable
     public string DeveloperMode { get; set; }
     public string DeveloperIp { get; set; }
     public bool Relay { get; set; }
+
+    /// <summary>The Developer IP the REST API reports instead of the one sdbd accepts, when set (a TV can misreport).</summary>
+    public string? MisreportedDeveloperIp { get; set; }
     public HashSet<string> RefusedIds { get; }
 
     /// <summary>The install staging folder: /home/owner/share/tmp/sdk_tools/tmp/ on a TV.</summary>

@@ -117,7 +117,8 @@ public static class InstallCommand
                 Remember(s, new InstalledVariant(ip, app.Name, asset!.FileName));
 
             var name = app?.Name ?? Path.GetFileName(path);
-            var version = asset?.PackageVersion ?? app?.TagName;
+            // The catalog's versions are those of its newest release, so an older one is named by its tag.
+            var version = s.Options.Version is not null ? app?.TagName : asset?.PackageVersion ?? app?.TagName;
             var line = viaTvStore
                 ? $"{name} is waiting on TV-Store's upload page on {ip}: press Install there on the TV."
                 : $"Installed {name}{(version is null ? "" : " " + version)} on {ip} ({appId}).";

@@ -172,12 +172,12 @@ public class InstallTests
     }
 
     [Fact]
-    public async Task ADeveloperIpElsewhereStopsWithExit3UnlessYes()
+    public async Task ADeveloperIpElsewhereStopsWithExit3UnlessYesOrTvStoreRuns()
     {
         var dir = Cli.DataDir();
         File.WriteAllText(Path.Combine(dir, "settings.json"), """{"UserCustomIP":"127.0.0.2"}""");
         var wgt = Widget(Path.Combine(dir, "app.wgt"), "OwnPkg0002");
-        await using var tv = await TvStub.StartAsync("--ip", Ip, "--misreport-developer-ip", "127.0.0.99");
+        await using var tv = await TvStub.StartAsync("--ip", Ip, "--misreport-developer-ip", "127.0.0.99", "--tvstore", "installed");
         Cli.Profile(dir, "Samsung - Public", 300, tv.Duid);
 
         var stopped = await Run(dir, wgt);
@@ -185,5 +185,12 @@ public class InstallTests
         Assert.Contains("Developer Mode points at 127.0.0.99", stopped.Out);
         Assert.DoesNotContain(tv.Log, l => l.Contains("vd_appinstall"));
         Assert.Equal(0, (await Run(dir, wgt, "-y")).Code);
+
+        // The checks stop it, SDB is not even tried: TV-Store's upload page takes the package as it is.
+        await Cli.RunAsync("launch", "A2STVStore.Store", "--tv", Ip, "--data-dir", dir);
+        var uploaded = await Run(dir, wgt);
+        Assert.Equal(0, uploaded.Code);
+        Assert.Contains("\"via\": \"tvstore\"", uploaded.Out);
+        Assert.Equal(File.ReadAllBytes(wgt), tv.Uploads.Single().Content);
     }
 }

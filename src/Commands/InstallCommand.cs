@@ -230,8 +230,10 @@ public static class InstallCommand
                    ?? throw new Stop($"{app.Name} has no file {wanted}. Its files: " +
                                      string.Join(", ", app.Assets.Select(a => a.Variant is null ? a.FileName : $"{a.Variant} ({a.FileName})")), Output.Usage);
         var remembered = InstalledVariants.Read(s.Desktop.InstalledVariantsJson).LastOrDefault(v => Same(v.Tv, ip) && Same(v.App, app.Name));
-        return (remembered is null ? null : app.Assets.FirstOrDefault(a => Same(a.FileName, remembered.File) || Same(a.Variant, remembered.File)))
-               ?? app.Assets.FirstOrDefault(a => a.IsDefault) ?? app.Assets[0];
+        var last = remembered is null ? null : app.Assets.FirstOrDefault(a => Same(a.FileName, remembered.File) || Same(a.Variant, remembered.File));
+        if (last is null) return app.Assets.FirstOrDefault(a => a.IsDefault) ?? app.Assets[0];
+        s.Out.Progress($"Taking {last.FileName}, the file {ip} got last time (--file picks another)…");
+        return last;
     }
 
     /// <summary>The --set values, each checked against the file's declared field; a required field needs a value or a default.</summary>

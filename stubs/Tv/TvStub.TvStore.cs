@@ -62,7 +62,7 @@ public sealed partial class TvStub
         var request = context.Request;
         var (status, text) = (request.HttpMethod, request.Url?.AbsolutePath) switch
         {
-            ("GET", "/status") => (200, JsonSerializer.Serialize(new { version = TvStoreVersion, armed = Armed, ownIp = Ip })),
+            ("GET", "/status") => (200, JsonSerializer.Serialize(new { version = TvStoreVersion, armed = Armed, ownIp = TvStoreOwnIp ?? Ip })),
             ("POST", "/arm") => Arm(ReadBody(request)),
             ("POST", "/upload") => Upload(request.QueryString["name"], ReadBody(request)),
             ("GET", "/log.txt") => (200, TvStoreLogText()),

@@ -158,9 +158,15 @@ public static class InstallCommand
         var needsPartner = (app?.RequiresPartner ?? false) || WgtPrivileges.RequiresPartner(path);
         SigningProfile profile;
         if (Certificates.UseTizen(s))
+        {
             profile = (await Certificates.EnsureTizenAsync(s, Certificates.TizenLevel(s, needsPartner))).Item1;
+        }
         else
-            profile = (await Certificates.EnsureAsync(s, ip, CertificatePreference.ResolveLevel(Certificates.Preference(s), needsPartner), ct)).Item1;
+        {
+            // The DUID was read already: no second trip to the TV.
+            var level = CertificatePreference.ResolveLevel(Certificates.Preference(s), needsPartner);
+            profile = (await Certificates.EnsureForDuidAsync(s, duid, level, ct)).Item1;
+        }
 
         s.Config.OpenAfterInstall = s.Options.Launch;
         var installed = await s.Installer.InstallAsync(ip, path, profile, Progress(s), asset, ct,

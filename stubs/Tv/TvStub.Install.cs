@@ -48,7 +48,11 @@ public sealed partial class TvStub
         using var zip = ZipFile.OpenRead(path);
         if (zip.GetEntry("ownip.json") is not { } entry) return null;
         using var stream = entry.Open();
-        try { return JsonDocument.Parse(stream).RootElement.GetProperty("ownIp").GetString(); }
+        try
+        {
+            using var json = JsonDocument.Parse(stream);
+            return json.RootElement.GetProperty("ownIp").GetString();
+        }
         catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException) { return null; }
     }
 }

@@ -47,6 +47,7 @@ public sealed partial class TvStub : IAsyncDisposable
 
     /// <summary>The Developer IP the REST API reports instead of the one sdbd accepts, when set (a TV can misreport).</summary>
     public string? MisreportedDeveloperIp { get; set; }
+
     public HashSet<string> RefusedIds { get; }
 
     /// <summary>The install staging folder: /home/owner/share/tmp/sdk_tools/tmp/ on a TV.</summary>

@@ -1,6 +1,6 @@
 using System.IO.Compression;
+using System.Text.Json;
 using Apps2Samsung.Agent;
-using Apps2Samsung.Packaging;
 using Apps2Samsung.Sdb;
 using Apps2Samsung.Stubs.Tv;
 
@@ -8,74 +8,104 @@ namespace Apps2Samsung.Tests;
 
 public class LeftoversTests
 {
-    private const string Ip = "127.0.0.70", Tmp = "/home/owner/share/tmp/sdk_tools/tmp/";
+    private const string Ip = "127.0.0.70";
     private readonly string _dir = Cli.DataDir();
-    private readonly InProcessSdbEngine _sdb = new() { LocalIp = "127.0.0.2" };
-    private Certificate.SigningProfile? _profile;
 
-    /// <summary>Installs a package as the installer will: signed, pushed, `0 vd_appinstall`.</summary>
-    private async Task<bool> Install(string wgt, Action<string> report)
+    public LeftoversTests() => File.WriteAllText(Path.Combine(_dir, "settings.json"), """{"UserCustomIP":"127.0.0.2"}""");
+
+    private Task<(int Code, string Out, string Err)> Run(params string[] args) => Cli.RunAsync(["leftovers", "--tv", Ip, "--data-dir", _dir, .. args]);
+
+    /// <summary>A TV whose staging folder holds the files (2 KB each), and a profile covering it.</summary>
+    private async Task<TvStub> Tv(params string[] files)
     {
-        var ids = WidgetSigner.Sign(wgt, _profile ??= Cli.Profile(_dir));
-        await _sdb.PushAsync(Ip, wgt, Tmp + Path.GetFileName(wgt));
-        return (await _sdb.ShellAsync(Ip, $"0 vd_appinstall {ids.PackageId} {Tmp}{Path.GetFileName(wgt)}")).Output.Contains("install completed");
+        var tv = await TvStub.StartAsync("--ip", Ip);
+        Cli.Profile(_dir, duids: tv.Duid);
+        foreach (var name in files) File.WriteAllBytes(Path.Combine(tv.Staging, name), new byte[2048]);
+        return tv;
     }
 
-    private Task<DebugAgentClient> Attach(Func<string, Action<string>, Task<bool>>? install = null)
-        => DebugAgentClient.AttachCurrentAsync(_sdb, Ip, install ?? Install, _ => { }, new Progress<string>(), default);
-
-    /// <summary>An agent package of another version, as an earlier build carried.</summary>
+    /// <summary>Installs the agent's package at another version, as an earlier build carried it.</summary>
     private async Task InstallAgent(string version)
     {
-        var wgt = Path.Combine(_dir, "old.wgt");
+        var wgt = Path.Combine(Cli.DataDir(), "agent.wgt");
         using (var zip = ZipFile.Open(wgt, ZipArchiveMode.Create))
         using (var config = new StreamWriter(zip.CreateEntry("config.xml").Open()))
             config.Write($"""<widget xmlns="http://www.w3.org/ns/widgets" xmlns:tizen="http://tizen.org/ns/widgets" version="{version}"><tizen:application id="A2SDbgAgt.Agent" package="A2SDbgAgt"/></widget>""");
-        Assert.True(await Install(wgt, _ => { }));
-        File.Delete(Path.Combine(_dir, "old.wgt"));
+        Assert.Equal(0, (await Cli.RunAsync("install", wgt, "--tv", Ip, "--data-dir", _dir)).Code);
     }
 
     [Fact]
-    public async Task ListInstallsTheAgentOnceAndStopsIt()
+    public async Task ListInstallsTheAgentOnceListsTheFolderAndStopsTheAgent()
     {
-        await using var tv = await TvStub.StartAsync("--ip", Ip);
-        File.WriteAllBytes(Path.Combine(tv.Staging, "Old.WGT"), new byte[300]);
-        File.WriteAllText(Path.Combine(tv.Staging, "notes.txt"), "x");
-        await using (var agent = await Attach())
-        {
-            Assert.True(agent.SupportsStagedDelete);
-            var staging = await agent.ListStagingAsync(default);
-            Assert.Equal(["A2SDbgAgt.wgt", "Old.WGT", "notes.txt"], staging.Files.Select(f => f.Name));
-            Assert.Equal(2, staging.Packages.Count());
-        }
+        await using var tv = await Tv("Old.WGT", "notes.txt", "x.wgt.bak");
+        var r = await Run();
+        Assert.Equal(0, r.Code);
+        Assert.Matches(@"Old\.WGT .+ package", r.Out);
+        Assert.Matches(@"x\.wgt\.bak .+ kept", r.Out);
+        Assert.Contains("2 package(s) left over", r.Out);
         Assert.DoesNotContain(TvStub.AgentId, tv.Running);
-        await (await Attach()).DisposeAsync();
+        Assert.Equal(0, (await Run()).Code);
         Assert.Single(tv.Log, l => l.StartsWith("sdbd: installed A2SDbgAgt"));
     }
 
     [Fact]
-    public async Task DeleteAndClear()
+    public async Task DeleteTakesOneFileAndAnUnknownNameListsWhatIsThere()
     {
-        await using var tv = await TvStub.StartAsync("--ip", Ip);
-        foreach (var n in new[] { "a.wgt", "b.tpk", "c.wgt", "notes.txt" }) File.WriteAllBytes(Path.Combine(tv.Staging, n), new byte[100]);
-        tv.LockedStaging.Add("c.wgt");
-        await using var agent = await Attach();
-        var staging = await agent.ListStagingAsync(default);
-        await agent.DeleteStagedFileAsync(staging.Files.First(f => f.Name == "notes.txt"), default);
-        var r = await agent.ClearStagingAsync(default);
-        Assert.Equal(["A2SDbgAgt.wgt", "a.wgt", "b.tpk"], r.Deleted.Select(f => f.Name));
-        Assert.StartsWith("c.wgt: EACCES", Assert.Single(r.Failed));
-        Assert.Equal(["c.wgt"], Directory.GetFiles(tv.Staging).Select(Path.GetFileName));
+        await using var tv = await Tv("Old.wgt", "notes.txt");
+        var r = await Run("--delete", "NOTES.TXT", "--json");
+        Assert.Equal(0, r.Code);
+        Assert.Equal(2, JsonDocument.Parse(r.Out).RootElement.GetProperty("left").GetInt32());
+        Assert.False(File.Exists(Path.Combine(tv.Staging, "notes.txt")));
+        var unknown = await Run("--delete", "gone.wgt");
+        Assert.Equal(1, unknown.Code);
+        Assert.Contains("There: A2SDbgAgt.wgt, Old.wgt", unknown.Err);
     }
 
     [Fact]
-    public async Task AnOlderAgentIsReplacedAndOneThatStaysOlderKeepsItsVersion()
+    public async Task ClearTakesEveryPackageItCanAndKeepsOtherFiles()
     {
-        await using var tv = await TvStub.StartAsync("--ip", Ip);
-        await InstallAgent("1.1.0");
-        await using (var kept = await Attach((_, _) => Task.FromResult(true)))
-            Assert.Equal((true, false), (kept.SupportsStaging, kept.SupportsStagedDelete));
-        await using (var agent = await Attach())
-            Assert.Equal(new Version(1, 2, 0), agent.AgentVersion);
+        await using var tv = await Tv("a.wgt", "b.TPK", "c.wgt", "notes.txt");
+        tv.LockedStaging.Add("c.wgt");
+        var partial = await Run("--clear");
+        Assert.Equal(1, partial.Code);
+        Assert.Contains("Deleted 3 package(s); 1 could not be deleted: c.wgt: EACCES", partial.Out + partial.Err);
+        Assert.Equal(["c.wgt", "notes.txt"], Directory.GetFiles(tv.Staging).Select(Path.GetFileName).Order());
+        tv.LockedStaging.Clear();
+        Assert.Contains("Deleted 1 package(s), 2 KB freed.", (await Run("--clear")).Out);
+        Assert.Equal(["notes.txt"], Directory.GetFiles(tv.Staging).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public async Task ClearWithNoPackageSendsNoDelete()
+    {
+        await using var tv = await Tv("notes.txt");
+        Assert.Equal(0, (await Run()).Code);
+        File.Delete(Path.Combine(tv.Staging, "A2SDbgAgt.wgt"));
+        var r = await Run("--clear");
+        Assert.Equal(0, r.Code);
+        Assert.Contains("1 other file there", r.Out);
+        Assert.DoesNotContain(tv.Log, l => l.Contains("/staging/clear"));
+    }
+
+    [Fact]
+    public async Task AnOlderAgentIsReplaced()
+    {
+        await using var tv = await Tv();
+        await InstallAgent("1.0.0");
+        Assert.Equal(0, (await Run()).Code);
+        Assert.Contains("sdbd: installed A2SDbgAgt.Agent 1.2.0", tv.Log);
+    }
+
+    [Fact]
+    public async Task AnAgentTheInstallLeftOlderKeepsItsVersionAndTheThresholdsFollowIt()
+    {
+        await using var tv = await Tv();
+        await using var sdb = new InProcessSdbEngine { LocalIp = "127.0.0.2" };
+        foreach (var (version, staging, delete) in new[] { ("1.0.0", false, false), ("1.1.0", true, false) })
+        {
+            await InstallAgent(version);
+            await using var agent = await DebugAgentClient.AttachCurrentAsync(sdb, Ip, (_, _) => Task.FromResult(true), _ => { }, new Progress<string>(), default);
+            Assert.Equal((staging, delete), (agent.SupportsStaging, agent.SupportsStagedDelete));
+        }
     }
 }

@@ -76,6 +76,7 @@ public sealed partial class TvStub
                     _agentStopped = stopped.Task;
                     Running.Remove(AgentId);
                 }
+                Note("agent: stopped");
             }
             try
             {
@@ -92,7 +93,6 @@ public sealed partial class TvStub
             if (quit)
             {
                 listener.Close();
-                Note("agent: stopped");
                 stopped.SetResult();
                 return;
             }

@@ -14,7 +14,7 @@ public sealed partial class TvStub
     private const int AgentPort = 8078;
 
     /// <summary>The running agent's listener; null while it is not running.</summary>
-    private AgentService? _agent;
+    private HttpService? _agent;
 
     /// <summary>Completes when the agent that last quit has closed its port.</summary>
     private Task _agentStopped = Task.CompletedTask;
@@ -40,7 +40,7 @@ public sealed partial class TvStub
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://{Ip}:{AgentPort}/");
             listener.Start();
-            _agent = new AgentService(listener, Task.Run(() => ServeAgentAsync(listener, version)));
+            _agent = new HttpService(listener, Task.Run(() => ServeAgentAsync(listener, version)));
             _running.Add(_agent);
         }
         Note("agent: serving on " + AgentPort);
@@ -139,14 +139,4 @@ public sealed partial class TvStub
 
     /// <summary>One entry of GET /staging, with the agent's lower-case field names.</summary>
     private sealed record StagedFile(string name, string path, long size, string modified);
-
-    /// <summary>Stops the agent's listener when the TV stand-in stops (one that quit already is stopped).</summary>
-    private sealed class AgentService(HttpListener listener, Task loop) : IAsyncDisposable
-    {
-        public async ValueTask DisposeAsync()
-        {
-            listener.Close();
-            await loop;
-        }
-    }
 }

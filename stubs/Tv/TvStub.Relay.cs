@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-
 namespace Apps2Samsung.Stubs.Tv;
 
 /// <summary>
@@ -16,43 +13,7 @@ public sealed partial class TvStub
     /// only setting it serves).</summary>
     private Task StartRelayAsync()
     {
-        if (!Relay || DeveloperIp != "127.0.0.1") return Task.CompletedTask;
-        var listener = new TcpListener(IPAddress.Parse(Ip), TvStoreRelayPort);
-        listener.Start();
-        var stop = new CancellationTokenSource();
-        var loop = Task.Run(async () =>
-        {
-            while (!stop.IsCancellationRequested)
-            {
-                TcpClient client;
-                try { client = await listener.AcceptTcpClientAsync(stop.Token); }
-                catch (Exception e) when (e is OperationCanceledException or SocketException or ObjectDisposedException) { return; }
-                _ = RelayAsync(client, stop.Token);
-            }
-        });
-        _running.Add(new RelayListener(listener, stop, loop));
+        if (Relay && DeveloperIp == "127.0.0.1") ListenSdb(TvStoreRelayPort, peerAs: "127.0.0.1");
         return Task.CompletedTask;
-    }
-
-    private async Task RelayAsync(TcpClient client, CancellationToken ct)
-    {
-        using (client)
-        {
-            Note("relay connection");
-            try { await ServeSdbAsync(client.GetStream(), "127.0.0.1", ct); }
-            catch (Exception e) when (e is IOException or SocketException or OperationCanceledException or ObjectDisposedException) { }
-        }
-    }
-}
-
-/// <summary>Stops the relay's listener and waits for its accept loop.</summary>
-file sealed class RelayListener(TcpListener listener, CancellationTokenSource stop, Task loop) : IAsyncDisposable
-{
-    public async ValueTask DisposeAsync()
-    {
-        stop.Cancel();
-        listener.Stop();
-        await loop;
-        stop.Dispose();
     }
 }

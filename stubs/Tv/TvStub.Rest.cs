@@ -16,21 +16,7 @@ public sealed partial class TvStub
     /// <summary>The REST API on 8001.</summary>
     private Task StartRestAsync()
     {
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://{Ip}:{RestApiPort}/");
-        listener.Start();
-        var loop = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-                try { Answer(context); }
-                catch (HttpListenerException) { }
-            }
-        });
-        _running.Add(new RestListener(listener, loop));
+        ServeHttp(RestApiPort, Answer);
         return Task.CompletedTask;
     }
 
@@ -73,14 +59,4 @@ public sealed partial class TvStub
 
     /// <summary>A MAC made from the address, so each stand-in TV has its own.</summary>
     private string Mac => "5C:49:7D:" + string.Join(':', IPAddress.Parse(Ip).GetAddressBytes()[1..].Select(b => b.ToString("X2")));
-}
-
-/// <summary>Stops the REST API's listener and waits for its loop.</summary>
-file sealed class RestListener(HttpListener listener, Task loop) : IAsyncDisposable
-{
-    public async ValueTask DisposeAsync()
-    {
-        listener.Close();
-        await loop;
-    }
 }

@@ -66,22 +66,31 @@ public sealed partial class TvStub
     /// <summary>sdbd on 26101.</summary>
     private Task StartSdbAsync()
     {
-        var listener = new TcpListener(IPAddress.Parse(Ip), SdbPort);
-        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        listener.Start();
-        var stop = new CancellationTokenSource();
-        _running.Add(new SdbListener(listener, stop, AcceptSdbAsync(listener, stop.Token)));
+        ListenSdb(SdbPort, peerAs: null);
         return Task.CompletedTask;
     }
 
-    private async Task AcceptSdbAsync(TcpListener listener, CancellationToken ct)
+    /// <summary>
+    /// Serves SDB on a port of the TV until the stand-in stops. <paramref name="peerAs"/>, when
+    /// given, is the address every connection counts as coming from (TV-Store's relay: 127.0.0.1).
+    /// </summary>
+    private void ListenSdb(int port, string? peerAs)
+    {
+        var listener = new TcpListener(IPAddress.Parse(Ip), port);
+        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        listener.Start();
+        var stop = new CancellationTokenSource();
+        _running.Add(new SdbListener(listener, stop, AcceptSdbAsync(listener, peerAs, stop.Token)));
+    }
+
+    private async Task AcceptSdbAsync(TcpListener listener, string? peerAs, CancellationToken ct)
     {
         while (true)
         {
             TcpClient client;
             try { client = await listener.AcceptTcpClientAsync(ct); }
             catch (Exception e) when (e is OperationCanceledException or SocketException or ObjectDisposedException) { return; }
-            var peer = ((IPEndPoint)client.Client.RemoteEndPoint!).Address.ToString();
+            var peer = peerAs ?? ((IPEndPoint)client.Client.RemoteEndPoint!).Address.ToString();
             _ = Task.Run(async () =>
             {
                 using (client) await ServeSdbAsync(client.GetStream(), peer, ct);

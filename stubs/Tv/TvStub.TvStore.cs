@@ -33,22 +33,8 @@ public sealed partial class TvStub
             if (_tvStoreStarted || !Apps.Any(a => a.Id == appId && a.PackageId == TvStoreId)) return;
             _tvStoreStarted = true;
         }
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://{Ip}:{TvStorePort}/");
-        listener.Start();
+        ServeHttp(TvStorePort, AnswerTvStore);
         TvStoreNote($"TV-Store {TvStoreVersion} started, listening on {Ip}:{TvStorePort}");
-        var loop = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-                try { AnswerTvStore(context); }
-                catch (Exception e) when (e is HttpListenerException or IOException) { }
-            }
-        });
-        lock (_gate) _running.Add(new TvStoreListener(listener, loop));
     }
 
     private string TvStoreVersion
@@ -139,13 +125,3 @@ public sealed partial class TvStub
 
 /// <summary>A package TV-Store received, as it was sent.</summary>
 public sealed record TvStoreUpload(string Name, byte[] Content);
-
-/// <summary>Stops TV-Store's listener and waits for its loop.</summary>
-file sealed class TvStoreListener(HttpListener listener, Task loop) : IAsyncDisposable
-{
-    public async ValueTask DisposeAsync()
-    {
-        listener.Close();
-        await loop;
-    }
-}

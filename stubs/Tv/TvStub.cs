@@ -85,6 +85,26 @@ public sealed partial class TvStub : IAsyncDisposable
     /// <summary>The debug agent's HTTP port 8078, when the app launched is the agent.</summary>
     partial void StartAgent(string appId);
 
+    /// <summary>Answers HTTP on a port of the TV until the stand-in stops.</summary>
+    private void ServeHttp(int port, Action<HttpListenerContext> answer)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://{Ip}:{port}/");
+        listener.Start();
+        var loop = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
+                try { answer(context); }
+                catch (Exception e) when (e is HttpListenerException or IOException) { }
+            }
+        });
+        lock (_gate) _running.Add(new HttpService(listener, loop));
+    }
+
     public void Note(string line)
     {
         lock (_gate) Log.Add(line);
@@ -99,3 +119,13 @@ public sealed partial class TvStub : IAsyncDisposable
 
 /// <summary>One app the TV has; Author is the author certificate it was installed with.</summary>
 public sealed record TvApp(string Id, string Name, string Version, string PackageId, bool Removable, bool Store, string? Author = null);
+
+/// <summary>Stops an HTTP service of the stand-in and waits for its loop.</summary>
+internal sealed class HttpService(HttpListener listener, Task loop) : IAsyncDisposable
+{
+    public async ValueTask DisposeAsync()
+    {
+        listener.Close();
+        await loop;
+    }
+}

@@ -79,14 +79,14 @@ public class CertTests
         Assert.Contains("No Samsung sign-in within 3 seconds", timeout.Err);
         Assert.Equal(0, (await SignInAsync(Cert(dir, "--prepare", "--duids", "A1", "--force-login"))).Code);
         Assert.NotEqual(first, File.ReadAllBytes(author));
-        // A DUID it does not name signs in again; the new profile keeps the earlier ones.
-        Assert.Equal(0, (await SignInAsync(Cert(dir, "--prepare", "--duids", "C3"))).Code);
+        // A DUID it does not name, beside one it does, signs in again; the new profile keeps the earlier ones.
+        Assert.Equal(0, (await SignInAsync(Cert(dir, "--prepare", "--duids", "A1,C3"))).Code);
         Assert.Equal(0, (await SignInAsync(Cert(dir, "--prepare", "--duids", "D4", "--partner"))).Code);
 
         using var json = JsonDocument.Parse((await Cli.RunAsync(Cert(dir, "--json"))).Out);
         var profiles = json.RootElement.GetProperty("profiles").EnumerateArray()
             .Select(p => p.GetProperty("level") + ":" + string.Join(",", p.GetProperty("duids").EnumerateArray()));
-        Assert.Equal(["Public:C3,A1,B2", "Partner:D4"], profiles);
+        Assert.Equal(["Public:A1,B2,C3", "Partner:D4"], profiles);
     }
 
     /// <summary>A profile of two self-signed certificates valid until <paramref name="until"/>, naming the DUIDs.</summary>

@@ -18,16 +18,17 @@ public sealed class CertificateProvisioningService
     public static string ProfileName(CertificatePrivilegeLevel level) => "Samsung - " + level;
 
     /// <summary>
-    /// The level's profile when it is usable and covers <paramref name="duid"/> (unless
-    /// <paramref name="force"/>); else a sign-in and a new one covering the DUID, the DUIDs the
-    /// profile named before and <paramref name="moreDuids"/>. Created says which.
+    /// The level's profile when it is usable and covers <paramref name="duid"/> and every one of
+    /// <paramref name="moreDuids"/> (unless <paramref name="force"/>); else a sign-in and a new one
+    /// covering the DUID, the DUIDs the profile named before and <paramref name="moreDuids"/>.
+    /// Created says which.
     /// </summary>
     public async Task<(SigningProfile Profile, bool Created)> EnsureAsync(string store, CertificatePrivilegeLevel level,
         string duid, IEnumerable<string> moreDuids, bool force, CancellationToken ct)
     {
         var profile = new SigningProfile(Path.Combine(store, ProfileName(level)));
         var before = profile.TryRead();
-        if (!force && before?.Covers(duid) == true) return (profile, false);
+        if (!force && before is not null && moreDuids.Prepend(duid).All(before.Covers)) return (profile, false);
 
         var duids = new[] { duid }.Concat(before?.Duids ?? []).Concat(moreDuids)
             .Distinct(StringComparer.OrdinalIgnoreCase)

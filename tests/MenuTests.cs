@@ -36,7 +36,13 @@ public class MenuTests
 
         await Press("What now on " + Ip, 1, Down + Down + Enter);
         await Press("Enter to go on", 1, Enter);
-        await Press("What now on " + Ip, 2, string.Concat(Enumerable.Repeat(Down, 6)) + Enter);
+        await Press("What now on " + Ip, 2, Down + Enter);
+        await Press("Which app?", 1, Down + Down + Down + Enter);
+        await Press("What now on " + Ip, 3, string.Concat(Enumerable.Repeat(Down, 5)) + Enter);
+        // No TV found (nothing but loopback here), an address typed in that nothing answers at.
+        await Press("Which TV?", 1, Enter);
+        await Press("IP address:", 1, "127.0.0.77" + Enter);
+        await Press("What now on 127.0.0.77", 1, string.Concat(Enumerable.Repeat(Down, 6)) + Enter);
         await menu.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
         await reading;
         Assert.Equal(0, menu.ExitCode);
@@ -44,6 +50,8 @@ public class MenuTests
         var shown = Regex.Replace(Text(), @"\s+", " ");
         Assert.Contains($"$ apps2samsung-cli cert --tv {Ip} --local-ip 127.0.0.2 --data-dir", shown);
         Assert.Contains("is not covered yet", shown);
+        Assert.Contains($"$ apps2samsung-cli installed --tv {Ip} --local-ip 127.0.0.2 --data-dir", shown);
+        Assert.Contains("127.0.0.77 did not answer", shown);
 
         // Without a terminal the bare command is the usage error.
         Assert.Equal(2, (await Cli.RunAsync("--data-dir", dir)).Code);

@@ -86,7 +86,9 @@ public sealed class Menu
         _s.Out.Progress($"Checking {ip}…");
         try
         {
-            var device = await TizenDeveloperInfo.ReadAsync(new NetworkDevice { IpAddress = ip }, _ct);
+            var device = await _s.Network.ValidateManualTizenAddress(ip, _ct)
+                ?? throw new InvalidOperationException("nothing on port 8001 or 26101");
+            device = await TizenDeveloperInfo.ReadAsync(device, _ct);
             _s.Out.Show(Views.TvCard(TvState.From(device, LocalIp.Of(_s), LocalIp.All(_s)), _s.Out.Unicode));
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -128,6 +130,7 @@ public sealed class Menu
     /// <summary>The TV's apps; each with Update when the catalog has one, Launch and Uninstall.</summary>
     private async Task AppsAsync(string ip)
     {
+        Heading(["installed", "--tv", ip]);
         var rows = await InstalledCommand.ReadAsync(_s, ip, _ct);
         _s.Out.Idle();
         _s.Out.Show(Views.InstalledApps(rows, ip, _s.Out.Width, _s.Out.Unicode));
@@ -165,12 +168,18 @@ public sealed class Menu
     /// <summary>Prints the command line, then runs it as typed; the exit code is returned.</summary>
     private async Task<int> RunAsync(List<string> args, bool pause = true)
     {
-        args.AddRange(_s.Options.Passthrough);
-        _s.Out.Clear();
-        _s.Out.Heading($"[{Views.AccentHex}]$[/] {Markup.Escape("apps2samsung-cli " + Shell.Join(args))}");
+        Heading(args);
         var code = await Program.RunAsync([.. args], _ct);
         if (pause) await PauseAsync();
         return code;
+    }
+
+    /// <summary>Clears the screen and prints the command line, with the global options passed on.</summary>
+    private void Heading(List<string> args)
+    {
+        args.AddRange(_s.Options.Passthrough);
+        _s.Out.Clear();
+        _s.Out.Heading($"[{Views.AccentHex}]$[/] {Markup.Escape("apps2samsung-cli " + Shell.Join(args))}");
     }
 
     private Task<string> ChooseAsync(string title, IEnumerable<string> choices)

@@ -156,6 +156,10 @@ public class InstallTests
         Assert.Equal(1, refused.Code);
         Assert.Contains("failed[118, -22]", refused.Out);
         Assert.Contains("--new-id", refused.Out);
+        // A local file is not sent to --new-id, which is for catalog apps.
+        var local = await Run(dir, Widget(Path.Combine(dir, "kodi.wgt"), "KodiPkg001"));
+        Assert.Contains("failed[118, -22]", local.Out);
+        Assert.DoesNotContain("--new-id", local.Out);
 
         var renamed = await Run(dir, "Kodi", "--new-id");
         Assert.Equal(0, renamed.Code);

@@ -33,7 +33,8 @@ public class SdbTests
         await using var tv = await TvStub.StartAsync("--ip", Ip);
         Assert.Equal(0, (await Run("launch", "YouTubeTV.Tizen")).Code);
         Assert.Contains("YouTubeTV.Tizen", tv.Running);
-        var unknown = await Run("launch", "no.such.app");
+        // An app's title given as its id.
+        var unknown = await Run("launch", "Quick Notes");
         Assert.Equal(1, unknown.Code);
         Assert.Contains("launch failed[", unknown.Err);
     }
@@ -61,6 +62,8 @@ public class SdbTests
         }
         Assert.Equal(File.ReadAllBytes(wgt), File.ReadAllBytes(Path.Combine(tv.Staging, "Demo.wgt")));
 
+        var title = await Run("uninstall", "Demo App");
+        Assert.Contains("uninstall failed[-2]", title.Err);
         Assert.Equal(0, (await Run("uninstall", "DemoPkg01.Demo")).Code);
         Assert.DoesNotContain(tv.Apps, a => a.Id == "DemoPkg01.Demo");
         var store = await Run("uninstall", "YouTubeTV.Tizen");

@@ -28,9 +28,11 @@ public class StartTests
         Assert.Equal(2, again.Code);
         Assert.Contains("already in the list", again.Err);
         Assert.Equal(2, (await Cli.RunAsync("sources", "add", "not-a-link", "--data-dir", dir)).Code);
+        Assert.Equal(0, (await Cli.RunAsync("sources", "add", "http://127.0.0.3/files/Solo%20Clock.wgt", "--data-dir", dir)).Code);
         var list = await Cli.RunAsync("sources", "--json", "--data-dir", dir);
         Assert.Contains("\"name\": \"Mine\"", list.Out);
         Assert.Contains("\"category\": \"games\"", list.Out);
+        Assert.Contains("\"name\": \"Solo Clock\"", list.Out);
         Assert.Equal(2, (await Cli.RunAsync("sources", "remove", "nothing-here", "--data-dir", dir)).Code);
         Assert.Equal(0, (await Cli.RunAsync("sources", "remove", "Mine", "--data-dir", dir)).Code);
         var settings = File.ReadAllText(Path.Combine(dir, "settings.json"));

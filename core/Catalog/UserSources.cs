@@ -110,7 +110,7 @@ public static partial class UserSources
         if (match.Success && Classify(url) is UserSourceKind.GitHubRepo or UserSourceKind.GitHubRelease)
             return match.Groups["repo"].Value;
         return Uri.TryCreate(url, UriKind.Absolute, out var uri)
-            ? Path.GetFileNameWithoutExtension(uri.AbsolutePath)
+            ? Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(uri.AbsolutePath))
             : url;
     }
 

@@ -86,8 +86,9 @@ public sealed partial class PackageInstaller
             {
                 if (RefusedId().IsMatch(result.Output))
                     throw new PackageInstallException(
-                        $"The TV refuses the package id {ids.PackageId} ({Failure(result)}). Run again with --new-id to install " +
-                        "it under a fresh package id, which is remembered for this TV.");
+                        $"The TV refuses the package id {ids.PackageId} ({Failure(result)}). " + (asset is null
+                            ? "Give the package another id in its manifest and install it again."
+                            : "Run again with --new-id to install it under a fresh package id, which is remembered for this TV."));
                 throw new PackageInstallException($"The TV did not install {Path.GetFileName(packagePath)}: {Failure(result)}");
             }
 

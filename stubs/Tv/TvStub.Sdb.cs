@@ -106,8 +106,8 @@ public sealed partial class TvStub
         {
             ["0", "vd_applist"] => [AppList()],
             ["0", "vd_appinstall", var packageId, .. var path] when path.Length > 0 => Install(packageId, string.Join(' ', path)),
-            ["0", "vd_appuninstall", var appId] => Uninstall(appId),
-            ["0", "was_execute", var appId] => Launch(appId),
+            ["0", "vd_appuninstall", .. var appId] when appId.Length > 0 => Uninstall(string.Join(' ', appId)),
+            ["0", "was_execute", .. var appId] when appId.Length > 0 => Launch(string.Join(' ', appId)),
             ["0", "getduid"] => [Duid + "\n"],
             _ => [$"sh: {command}: command not found\n"],
         };

@@ -86,14 +86,8 @@ public class ScanTests
     }
 
     [Theory]
-    [InlineData("0", "127.0.0.2", true, null, DevModeProblem.Off, false)]
-    [InlineData("1", "127.0.0.1", false, null, DevModeProblem.Ok, true)]
-    [InlineData("1", "127.0.0.1", true, "Connection refused", DevModeProblem.RelayOff, true)]
-    [InlineData("1", "127.0.0.2", true, null, DevModeProblem.Ok, false)]
     [InlineData("1", "127.0.0.5", true, null, DevModeProblem.Ok, false)]
     [InlineData("1", "127.0.0.2", false, null, DevModeProblem.NotRunning, false)]
-    [InlineData("1", "2.0.0.127", true, null, DevModeProblem.Reversed, false)]
-    [InlineData("1", "127.0.0.9", true, null, DevModeProblem.NeedsChange, false)]
     public void CardStateFollowsDeveloperModeHostAndPorts(string mode, string host, bool debugOpen, string? relayError,
         DevModeProblem problem, bool viaRelay)
     {

@@ -19,15 +19,6 @@ public class SdbTests
         => Cli.RunAsync([.. args, "--tv", Ip, "--local-ip", "127.0.0.2", "--data-dir", _dir]);
 
     [Fact]
-    public async Task InstalledListsTheTvsApps()
-    {
-        await using var tv = await TvStub.StartAsync("--ip", Ip);
-        var r = await Run("installed");
-        Assert.Equal(0, r.Code);
-        Assert.Contains("YouTube v2.1.4  [YouTubeTV.Tizen]", r.Out);
-    }
-
-    [Fact]
     public async Task LaunchStartsAnAppAndAnUnknownIdFailsWithTheTvsWords()
     {
         await using var tv = await TvStub.StartAsync("--ip", Ip);

@@ -110,9 +110,8 @@ public static class SourcesCommand
     {
         var name = UserSources.DisplayName(source);
         var url = source.Url.Trim();
-        // Empty rather than null when there is no feed. List compares against this, so a source
-        // without a feed still prints a "reads" line.
-        var feed = UserSources.ApiUrl(source.Url) ?? string.Empty;
+        // The pasted link when there is no feed, so List prints no "reads" line for it.
+        var feed = UserSources.ApiUrl(source.Url) ?? url;
         // Any kind not listed here, including one this switch does not know, is shown as
         // "unreadable" rather than failing.
         var kind = UserSources.Classify(source.Url) switch

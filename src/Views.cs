@@ -582,7 +582,7 @@ internal static class Views
         // The command shown is for the first app with an update, in row order; the others are only
         // counted.
         string summary = updates.Count != 0
-            ? $"{rows.Count} apps on {tv} {Dot(unicode)} {updates.Count} update{(updates.Count == 1 ? "" : "s")}: apps2samsung-cli {Shell.Join(InstalledCommand.InstallArgs(updates[0], tv))}"
+            ? $"{rows.Count} app{(rows.Count == 1 ? "" : "s")} on {tv} {Dot(unicode)} {updates.Count} update{(updates.Count == 1 ? "" : "s")}: apps2samsung-cli {Shell.Join(InstalledCommand.InstallArgs(updates[0], tv))}"
             : $"{rows.Count} app{(rows.Count == 1 ? "" : "s")} on {tv}";
         var footer = new Markup(Muted(summary));
 
@@ -631,7 +631,7 @@ internal static class Views
     {
         string variant = row.CatalogVariant == null
             ? ""
-            : " " + Muted(Esc(row.CatalogVariant) + (row.VariantRemembered ? "" : "?"));
+            : " " + Muted(row.CatalogVariant + (row.VariantRemembered ? "" : "?"));
         string app = Esc(row.CatalogApp) + variant + (row.CatalogVersion == null ? "" : " v" + Esc(row.CatalogVersion));
         // Any state other than the three known ones reads "version unknown".
         return row.State switch
@@ -649,7 +649,7 @@ internal static class Views
     public static IRenderable Leftovers(IReadOnlyList<LeftoversCommand.Row> rows, string summary, string tv, int width, bool unicode)
     {
         // The footer doubles as the whole output when no files are left.
-        var footer = new Markup(Muted($"{Esc(summary)}  {Dot(unicode)}  staging folder on {Esc(tv)}"));
+        var footer = new Markup(Muted($"{summary}  {Dot(unicode)}  staging folder on {tv}"));
         if (rows.Count == 0)
         {
             return footer;

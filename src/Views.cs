@@ -828,14 +828,19 @@ internal static class Views
             }
             else if (line.StartsWith("usage:", StringComparison.Ordinal))
             {
+                FlushEntries();
+                FlushParagraph();
                 rows.Add(new Markup(Muted("usage:") + Esc(line[6..])));
             }
             else if (line.StartsWith("exit codes:", StringComparison.Ordinal))
             {
+                FlushEntries();
+                FlushParagraph();
                 rows.Add(new Markup(Muted("exit codes:") + Esc(line[11..])));
             }
             else if (!char.IsWhiteSpace(line[0]) && !line.Contains(' '))
             {
+                FlushEntries();
                 FlushParagraph();
                 rows.Add(new Markup("[bold]" + Esc(line) + "[/]"));
             }

@@ -31,18 +31,18 @@ public static class CertCommand
         }
         if (s.Options.Prepare && Certificates.UseTizen(s))
         {
-            var level2 = Certificates.TizenLevel(s, false);
-            var (_, tprofile) = await Certificates.EnsureTizenAsync(s, level2);
+            var tizenLevel = Certificates.TizenLevel(s, false);
+            var (_, tizenProfile) = await Certificates.EnsureTizenAsync(s, tizenLevel);
             return s.Out.Result(
                 new
                 {
                     ok = true,
                     prepared = true,
-                    level = level2.ToString(),
-                    chain = tprofile.Chain.ToString(),
-                    profile = Certificates.DescribeTizen(level2, tprofile.Chain),
+                    level = tizenLevel.ToString(),
+                    chain = tizenProfile.Chain.ToString(),
+                    profile = Certificates.DescribeTizen(tizenLevel, tizenProfile.Chain),
                 },
-                [tprofile.ProfileName + " is ready (no TV named in it: installs with --tizen-cert use it on any TV that accepts a Tizen certificate)."]);
+                [tizenProfile.ProfileName + " is ready (no TV named in it: installs with --tizen-cert use it on any TV that accepts a Tizen certificate)."]);
         }
         if (s.Options.Prepare)
         {
@@ -91,7 +91,7 @@ public static class CertCommand
         };
         // Tizen profiles that do not exist are left out entirely, whereas a missing Samsung level
         // is still listed as "none".
-        var tized = Certificates.TizenProfiles()
+        var tizenProfiles = Certificates.TizenProfiles()
             .Select(p => Certificates.DescribeTizen(p.Level, p.Chain))
             .Where(p => p.Exists)
             .ToList();
@@ -112,7 +112,7 @@ public static class CertCommand
                 lines.Add($"    {duid}" + (tvDuid is not null && string.Equals(duid, tvDuid, StringComparison.OrdinalIgnoreCase) ? $"  <- {ip}" : ""));
             }
         }
-        foreach (var profile in tized)
+        foreach (var profile in tizenProfiles)
         {
             var validity = profile.ValidFrom is null ? "unreadable" : $"valid {profile.ValidFrom} to {profile.ValidUntil}{(profile.Usable ? "" : " (expired or unreadable)")}";
             lines.Add($"{profile.Level}: {validity}, no TV named in it (Tizen certificate, --tizen-cert)");
@@ -137,7 +137,7 @@ public static class CertCommand
                 tv = ip,
                 tvDuid = tvDuid,
                 profiles = samsung,
-                tizenProfiles = tized,
+                tizenProfiles = tizenProfiles,
             },
             lines,
             rich: Views.Certificates(samsung, tvDuid, ip, CliPaths.CertificateStore, s.Out.Unicode));

@@ -16,7 +16,7 @@ public sealed class CatalogLoader
         "https://raw.githubusercontent.com/Apps2Samsung/Apps2Samsung/main/third-party-apps.json";
 
     private readonly HttpClient _http;
-    private readonly Apps2Samsung.Helpers.Core.AddLatestRelease _releases;
+    private readonly AddLatestRelease _releases;
     private readonly DownloadStatsService _downloadStats;
     private readonly string _token;
     private readonly Func<IReadOnlyList<UserSource>> _userSources;
@@ -176,7 +176,7 @@ public sealed class CatalogLoader
 
         // A best match is only chosen when the word search is unambiguous; with zero or several
         // names the caller gets null and the candidate list.
-        var best = contains.Count == 1 ? contains[0] : (GitHubRelease?)null;
+        var best = contains.Count == 1 ? contains[0] : null;
         return (best, contains);
     }
 

@@ -260,7 +260,7 @@ public sealed class Output : IDisposable
             // A Failed exit code (neither Ok nor Stopped) draws the lines without a glyph, while
             // the open step above was already closed with the stop mark.
             rich ??= Views.Lines([.. text], exitCode == Stopped ? Glyph.Stopped
-                : exitCode == Ok ? Glyph.Done : (Glyph?)null, Unicode);
+                : exitCode == Ok ? Glyph.Done : null, Unicode);
             // A bare Markup is wrapped in Rows so it ends on its own line like the other
             // renderables.
             _stdout!.Write(rich is Markup ? new Rows(rich) : rich);

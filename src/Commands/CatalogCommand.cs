@@ -104,7 +104,7 @@ public static class CatalogCommand
         if (entries.Count > 0) lines.Add($"{entries.Count} app(s). Install one with: apps2samsung-cli install \"<name>\" --tv <ip>");
         // Exit code is 0 even when nothing matches or some sources failed; the failure count is
         // only reported as a warning.
-        return s.Out.Result(new { ok = true, count = entries.Count, apps = entries }, lines, 0, Views.Catalog(entries, s.Out.Width, s.Out.Unicode));
+        return s.Out.Result(new { ok = true, count = entries.Count, apps = entries }, lines, Output.Ok, Views.Catalog(entries, s.Out.Width, s.Out.Unicode));
     }
 
     /// <summary>

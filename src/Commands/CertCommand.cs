@@ -54,7 +54,7 @@ public static class CertCommand
             {
                 return s.Out.Fail(
                     "--prepare needs --tv <ip>, or --duids <DUID,...> for a TV whose DUID you already know",
-                    2);
+                    Output.Usage);
             }
             // A known TV address is preferred over the manual DUID list, which is used only when
             // ip is blank.
@@ -168,7 +168,7 @@ public static class CertCommand
         }
         catch (CertificateArchiveException ex)
         {
-            return s.Out.Fail(ex.Message, 1);
+            return s.Out.Fail(ex.Message, Output.Failed);
         }
     }
 
@@ -181,7 +181,7 @@ public static class CertCommand
         // A missing file is a usage error (exit code 2), unlike a bad bundle (exit code 1).
         if (!File.Exists(path))
         {
-            return s.Out.Fail(path + " does not exist", 2);
+            return s.Out.Fail(path + " does not exist", Output.Usage);
         }
         string? tvDuid = null;
         if (!string.IsNullOrWhiteSpace(ip))
@@ -206,7 +206,7 @@ public static class CertCommand
         }
         if (preview.IsEmpty)
         {
-            return s.Out.Fail(s.Strings.GetString("certArchiveNoProfiles"), 1);
+            return s.Out.Fail(s.Strings.GetString("certArchiveNoProfiles"), Output.Failed);
         }
         var lines = CertificateArchive.Summarize(preview, tvDuid, s.Strings.GetString).Split('\n').ToList();
 
@@ -214,7 +214,7 @@ public static class CertCommand
         // lines[0] is taken to be the summary's headline.
         if (preview.Rejected.Any())
         {
-            return s.Out.Fail(lines[0], 1, new { rejected = preview.Profiles.Select(Json) });
+            return s.Out.Fail(lines[0], Output.Failed, new { rejected = preview.Profiles.Select(Json) });
         }
         // Replacing a certificate already on this machine returns exit code 3 with ok=false, which
         // keeps it distinct from failures; no files are touched.
@@ -224,7 +224,7 @@ public static class CertCommand
             return s.Out.Result(
                 new { ok = false, imported = false, profiles = preview.Profiles.Select(Json), replaces = preview.Replaces.Select(Json) },
                 lines,
-                3);
+                Output.Stopped);
         }
 
         try
@@ -269,7 +269,7 @@ public static class CertCommand
         }
         catch (CertificateArchiveException ex)
         {
-            return s.Out.Fail(ex.Message, 1);
+            return s.Out.Fail(ex.Message, Output.Failed);
         }
     }
 

@@ -42,7 +42,7 @@ public static class InstalledCommand
     if (string.IsNullOrWhiteSpace(ip))
     {
       // Exit code 2 marks a usage error, as opposed to 1 for a failed launch.
-      return s.Out.Fail("usage: apps2samsung-cli installed --tv <ip>", 2);
+      return s.Out.Fail("usage: apps2samsung-cli installed --tv <ip>", Output.Usage);
     }
 
     var rows = await ReadAsync(s, ip, ct);
@@ -65,7 +65,7 @@ public static class InstalledCommand
     }
 
     var result = new { Ok = true, Tv = ip, Count = rows.Count, Items = rows };
-    return s.Out.Result(result, notes, 0, Views.InstalledApps(rows, ip, s.Out.Width, s.Out.Unicode));
+    return s.Out.Result(result, notes, Output.Ok, Views.InstalledApps(rows, ip, s.Out.Width, s.Out.Unicode));
   }
 
   /// <summary>

@@ -12,13 +12,13 @@ public static class LaunchCommand
 
     if (string.IsNullOrWhiteSpace(appId) || string.IsNullOrWhiteSpace(ip))
     {
-      return s.Out.Fail("usage: apps2samsung-cli launch <appId> --tv <ip>", 2);
+      return s.Out.Fail("usage: apps2samsung-cli launch <appId> --tv <ip>", Output.Usage);
     }
 
     s.Out.Progress($"Launching {appId} on {ip}…");
     var result = await s.Sdb.LaunchAsync(ip, appId);
     return result.ExitCode == 0
-      ? s.Out.Result(new { Launched = true, Tv = ip, AppId = appId, Output = result.Output.Trim() }, [$"Launched {appId}."], 0, null)
-      : s.Out.Fail($"The TV did not launch {appId}: " + (string.IsNullOrWhiteSpace(result.Error) ? result.Output.Trim() : result.Error), 1, null);
+      ? s.Out.Result(new { Launched = true, Tv = ip, AppId = appId, Output = result.Output.Trim() }, [$"Launched {appId}."], Output.Ok, null)
+      : s.Out.Fail($"The TV did not launch {appId}: " + (string.IsNullOrWhiteSpace(result.Error) ? result.Output.Trim() : result.Error), Output.Failed, null);
   }
 }

@@ -48,7 +48,7 @@ public static class ScanCommand
         }
 
         // Exit code 0 even with no TV found: an empty scan is a result, not a failure.
-        return s.Out.Result(new { ok = true, localIp, tvs, blockedByOs = s.Network.LastScanBlockedByOs }, lines, 0,
+        return s.Out.Result(new { ok = true, localIp, tvs, blockedByOs = s.Network.LastScanBlockedByOs }, lines, Output.Ok,
             Views.Tvs(tvs, localIp, lines, s.Out.Unicode));
     }
 }

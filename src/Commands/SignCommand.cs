@@ -22,14 +22,14 @@ public static class SignCommand
         // A target is needed: the Tizen chain, a TV address or at least one DUID.
         if (string.IsNullOrWhiteSpace(input) || string.IsNullOrWhiteSpace(output)
             || (!Certificates.UseTizen(s) && string.IsNullOrWhiteSpace(s.Options.Tv) && duids.Length == 0))
-            return s.Out.Fail("usage: apps2samsung-cli sign <file> -o <signed file> (--tv <ip> | --duids <DUID> | --tizen-cert)   (`sign --help` for the options)", 2);
+            return s.Out.Fail("usage: apps2samsung-cli sign <file> -o <signed file> (--tv <ip> | --duids <DUID> | --tizen-cert)   (`sign --help` for the options)", Output.Usage);
 
-        if (!File.Exists(input)) return s.Out.Fail("No such file: " + input, 2);
+        if (!File.Exists(input)) return s.Out.Fail("No such file: " + input, Output.Usage);
         var ext = Path.GetExtension(input).ToLowerInvariant();
-        if (ext is not (".wgt" or ".tpk")) return s.Out.Fail(input + " is not a .wgt or .tpk.", 2);
+        if (ext is not (".wgt" or ".tpk")) return s.Out.Fail(input + " is not a .wgt or .tpk.", Output.Usage);
         // Compared on full paths so "a.wgt" and "./a.wgt" are caught as the same file.
         if (Path.GetFullPath(input) == Path.GetFullPath(output))
-            return s.Out.Fail("-o must be another file: the input is never changed.", 2);
+            return s.Out.Fail("-o must be another file: the input is never changed.", Output.Usage);
 
         // Read from the input before signing; it decides the tier on both paths below.
         bool partner = WgtPrivileges.RequiresPartner(input);
@@ -87,12 +87,12 @@ public static class SignCommand
         catch (PackageSignException ex)
         {
             // Signing failures exit with 1, unlike usage errors, which exit with 2.
-            return s.Out.Fail("Signing failed: " + ex.Message, 1);
+            return s.Out.Fail("Signing failed: " + ex.Message, Output.Failed);
         }
         catch (Apps2Samsung.Certificate.CertificateNotYetValidException ex)
         {
             // The valid-from time goes into the structured output so a caller can wait and retry.
-            return s.Out.Fail(ex.Message, 1, new { valid_from = ex.Result.ValidFromLocal });
+            return s.Out.Fail(ex.Message, Output.Failed, new { valid_from = ex.Result.ValidFromLocal });
         }
     }
 }

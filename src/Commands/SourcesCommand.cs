@@ -22,7 +22,7 @@ public static class SourcesCommand
             "list" or "ls" => List(s),
             "add" => Add(s),
             "remove" or "rm" or "delete" => Remove(s),
-            _ => s.Out.Fail($"unknown sources verb '{verb}'\n" + Help.For("sources"), 2),
+            _ => s.Out.Fail($"unknown sources verb '{verb}'\n" + Help.For("sources"), Output.Usage),
         });
     }
 
@@ -42,14 +42,14 @@ public static class SourcesCommand
                 lines.Add("    reads " + e.Fetches);
         }
 
-        return s.Out.Result(new { sources = entries }, lines, 0, Views.Sources(lines, s.Out.Unicode));
+        return s.Out.Result(new { sources = entries }, lines, Output.Ok, Views.Sources(lines, s.Out.Unicode));
     }
 
     private static int Add(CliServices s)
     {
         // Arguments[0] is the verb, so the link is Arguments[1].
         if (s.Options.Arguments.Count < 2)
-            return s.Out.Fail("sources add needs the link to add", 2);
+            return s.Out.Fail("sources add needs the link to add", Output.Usage);
 
         var source = new UserSource
         {
@@ -64,7 +64,7 @@ public static class SourcesCommand
         if (UserSources.Validate(source, existing).TryGetValue("url", out var error))
             return s.Out.Fail(error == "errUserSourceDuplicate"
                 ? "this source is already in the list"
-                : "not a source the installer can read: use a GitHub repository or release link, a direct link to a .wgt or .tpk file, or a link to a .json feed", 2);
+                : "not a source the installer can read: use a GitHub repository or release link, a direct link to a .wgt or .tpk file, or a link to a .json feed", Output.Usage);
 
         existing.Add(source);
         // Written back as the whole list in the desktop's format, replacing what was stored.
@@ -77,7 +77,7 @@ public static class SourcesCommand
     private static int Remove(CliServices s)
     {
         if (s.Options.Arguments.Count < 2)
-            return s.Out.Fail("sources remove needs the link or the name of the source", 2);
+            return s.Out.Fail("sources remove needs the link or the name of the source", Output.Usage);
 
         var query = s.Options.Arguments[1].Trim();
         var existing = UserSources.Parse(s.Desktop.UserSourcesJson);
@@ -90,11 +90,11 @@ public static class SourcesCommand
             || string.Equals(UserSources.DisplayName(src), query, StringComparison.OrdinalIgnoreCase)).ToList();
 
         if (matches.Count == 0)
-            return s.Out.Fail($"no source matches '{query}'; `sources` lists them", 2);
+            return s.Out.Fail($"no source matches '{query}'; `sources` lists them", Output.Usage);
         // Nothing is removed when the query is ambiguous; the matches are returned so the caller
         // can retry with a link.
         if (matches.Count > 1)
-            return s.Out.Fail($"'{query}' matches {matches.Count} sources; use the link", 2,
+            return s.Out.Fail($"'{query}' matches {matches.Count} sources; use the link", Output.Usage,
                 new { matches = matches.Select(ToEntry).ToList() });
 
         // Removes by reference, so only this one source goes, even if another has an equal link.

@@ -18,13 +18,13 @@ public static class TvCommand
         // An address given directly takes precedence over --tv.
         var ip = s.Options.Arguments.FirstOrDefault() ?? s.Options.Tv;
         if (string.IsNullOrWhiteSpace(ip))
-            return s.Out.Fail("usage: apps2samsung-cli tv <ip>", 2);
+            return s.Out.Fail("usage: apps2samsung-cli tv <ip>", Output.Usage);
 
         s.Out.Progress($"Checking {ip}…");
 
         var device = await s.Network.ValidateManualTizenAddress(ip, ct);
         if (device is null)
-            return s.Out.Fail($"No Samsung TV answers at {ip} (nothing on port 8001 or 26101). Is the TV on and on this network?", 1);
+            return s.Out.Fail($"No Samsung TV answers at {ip} (nothing on port 8001 or 26101). Is the TV on and on this network?", Output.Failed);
 
         var localIp = LocalIp.Of(s);
         // Replaces the probe result with one enriched with developer info; state is built from the
@@ -57,7 +57,7 @@ public static class TvCommand
         if (duid is not null) lines.Add("DUID " + duid);
         if (state.NotReadyReason is not null) lines.Add(state.NotReadyReason);
 
-        return s.Out.Result(new { ok = true, localIp, tv = state, tizen, duid }, lines, 0,
+        return s.Out.Result(new { ok = true, localIp, tv = state, tizen, duid }, lines, Output.Ok,
             Views.Tvs(new[] { state }, localIp, lines, s.Out.Unicode, tizen, duid));
     }
 }

@@ -22,7 +22,7 @@ public static class TvStoreCommand
         // --tv takes priority over a bare positional IP.
         var ip = s.Options.Tv ?? s.Options.Arguments.FirstOrDefault();
         if (string.IsNullOrWhiteSpace(ip))
-            return s.Out.Fail("tvstore needs --tv <ip>", 2);
+            return s.Out.Fail("tvstore needs --tv <ip>", Output.Usage);
         var level = Certificates.Level(s);
         s.Out.Progress($"Looking for TV-Store on {ip}…");
         TvStoreInstallState state;
@@ -82,7 +82,7 @@ public static class TvStoreCommand
         // The IP follows the "log" word, hence Skip(1).
         var ip = s.Options.Tv ?? s.Options.Arguments.Skip(1).FirstOrDefault();
         if (string.IsNullOrWhiteSpace(ip))
-            return s.Out.Fail("tvstore log needs --tv <ip>", 2);
+            return s.Out.Fail("tvstore log needs --tv <ip>", Output.Usage);
         s.Out.Progress($"Getting the TV-Store log from {ip}…");
         string path;
         try

@@ -14,7 +14,7 @@ public static class UninstallCommand
         var id = s.Options.Arguments.FirstOrDefault();
         var ip = s.Options.Tv;
         if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(ip))
-            return s.Out.Fail("usage: apps2samsung-cli uninstall <appId> --tv <ip>   (the app id as `installed` prints it)", 2);
+            return s.Out.Fail("usage: apps2samsung-cli uninstall <appId> --tv <ip>   (the app id as `installed` prints it)", Output.Usage);
         s.Out.Progress($"Removing {id} from {ip}…");
         // The exit code alone does not decide the outcome; the app list read back afterwards is
         // the final check.
